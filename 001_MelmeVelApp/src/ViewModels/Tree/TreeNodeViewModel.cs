@@ -1,0 +1,115 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using MelmeVel.Core.Models;
+using System.Collections.ObjectModel;
+
+namespace MelmeVel.App.ViewModels.Tree;
+
+public sealed partial class TreeNodeViewModel : ObservableObject
+{
+    [ObservableProperty]
+    private string _name;
+
+    [ObservableProperty]
+    private TreeNodeKind _kind;
+
+    [ObservableProperty]
+    private string? _detail;
+
+    [ObservableProperty]
+    private Guid? _connectionId;
+
+    [ObservableProperty]
+    private string? _schema;
+
+    [ObservableProperty]
+    private string? _objectName;
+
+    [ObservableProperty]
+    private ConnectionProfile? _connectionProfile;
+
+    [ObservableProperty]
+    private bool _isConnected;
+
+    [ObservableProperty]
+    private bool _isExpanded;
+
+    [ObservableProperty]
+    private bool _isSelected;
+
+    [ObservableProperty]
+    private bool _isLoading;
+
+    private Func<TreeNodeViewModel, Task>? _loadChildren;
+    private bool _isLoaded;
+
+    public ObservableCollection<TreeNodeViewModel> Children { get; } = [];
+
+    public TreeNodeViewModel(string name, TreeNodeKind kind)
+    {
+        Name = name;
+        Kind = kind;
+
+        // Connection and folder nodes start with a placeholder child so the tree shows an expander
+        // before any children are loaded.
+        if (kind != TreeNodeKind.Placeholder && CanHaveChildren(kind))
+            Children.Add(CreatePlaceholderNode());
+    }
+
+    public void SetChildLoader(Func<TreeNodeViewModel, Task> loader) => _loadChildren = loader;
+
+    /// <summary>
+    /// Resets the node to its unloaded state, so the next expand runs the loader again.
+    /// </summary>
+    public void InvalidateChildren()
+    {
+        _isLoaded = false;
+        Children.Clear();
+        if (CanHaveChildren(Kind))
+            Children.Add(CreatePlaceholderNode());
+    }
+
+    async private Task LoadAsync()
+    {
+        // Stops a second expand from starting a parallel load while one is still running.
+        if (IsLoading)
+            return;
+
+        IsLoading = true;
+        try
+        {
+            if (_loadChildren is not null)
+                await _loadChildren(this);
+
+            // Set only after the loader finishes without throwing; on failure the placeholder
+            // stays and a later expand retries.
+            _isLoaded = true;
+            RemovePlaceholderNodes();
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
+
+    private void RemovePlaceholderNodes()
+    {
+        // Walks backwards so that removing an item does not shift the indexes still to be checked.
+        for (var index = Children.Count - 1; index >= 0; index--)
+        {
+            if (Children[index].Kind == TreeNodeKind.Placeholder)
+                Children.RemoveAt(index);
+        }
+    }
+
+    private static TreeNodeViewModel CreatePlaceholderNode() => new("Yükleniyor...", TreeNodeKind.Placeholder);
+
+    private static bool CanHaveChildren(TreeNodeKind kind) => kind is TreeNodeKind.Connection or TreeNodeKind.Folder;
+
+    partial void OnIsExpandedChanged(bool value)
+    {
+        // Fire-and-forget, since a property-change hook cannot await; nodes without a loader keep
+        // their placeholder.
+        if (value && !_isLoaded && _loadChildren is not null)
+            _ = LoadAsync();
+    }
+}

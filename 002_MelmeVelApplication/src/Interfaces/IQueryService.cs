@@ -1,0 +1,15 @@
+using MelmeVel.Application.Dtos;
+
+namespace MelmeVel.Application.Interfaces;
+
+public interface IQueryService
+{
+    Task<QueryExecutionResultDto> ExecuteAsync(QueryRequestDto request, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Cancels the query running on that connection.
+    /// </summary>
+    Task CancelRunningQueryAsync(Guid connectionId, CancellationToken cancellationToken = default);
+
+    Task<QueryExecutionResultDto> ExplainAsync(Guid connectionId, string sqlText, CancellationToken cancellationToken = default);
+}
