@@ -10,7 +10,7 @@ public sealed class BackupRequestDto
 {
     public Guid ConnectionId { get; set; }
 
-    public BackupScope Scope { get; set; } = BackupScope.Database;
+    public BackupScope Scope { get; set; } = BackupScope.SelectedDatabases;
 
     public IReadOnlyList<string> Schemas { get; set; } = Array.Empty<string>();
 

@@ -9,7 +9,7 @@ public sealed class SettingsDto
 {
     public ThemeMode Theme { get; set; }
 
-    public AppLanguage Language { get; set; } = AppLanguage.Tr;
+    public AppLanguage Language { get; set; } = AppLanguage.Turkish;
 
     public string EditorFontFamily { get; set; } = "Consolas";
 

@@ -3,7 +3,7 @@ namespace MelmeVel.Application.Interfaces;
 /// <summary>
 /// Audit log; connectionId is null for actions not tied to a connection.
 /// </summary>
-public interface IAuditService
+public partial interface IAuditService
 {
     Task RecordAsync(Guid? connectionId, string action, string details, CancellationToken cancellationToken = default);
 

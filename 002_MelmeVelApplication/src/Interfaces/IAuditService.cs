@@ -10,7 +10,7 @@ namespace MelmeVel.Application.Interfaces;
 /// Records security-relevant actions performed through open connections (connect/disconnect, backup, restore, ALTER,
 /// export, TOTP MFA attempts) locally, and optionally mirrors them to the team portal when available.
 /// </summary>
-public interface IAuditService
+public partial interface IAuditService
 {
     /// <summary>Appends an entry to the local audit log.</summary>
     Task RecordAsync(AuditEntry entry, CancellationToken cancellationToken = default);

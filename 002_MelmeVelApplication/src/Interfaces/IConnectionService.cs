@@ -19,7 +19,7 @@ public interface IConnectionService
     /// <summary>
     /// The password is passed in plain text apart from the profile; the saved profile is returned.
     /// </summary>
-    Task<ConnectionProfile> SaveConnectionAsync(ConnectionProfile connection, string plainTextPassword, CancellationToken cancellationToken = default);
+    Task<ConnectionProfile> SaveConnectionAsync(ConnectionProfile connection, string? plainTextPassword = null, CancellationToken cancellationToken = default);
 
     Task DeleteConnectionAsync(Guid connectionId, CancellationToken cancellationToken = default);
 

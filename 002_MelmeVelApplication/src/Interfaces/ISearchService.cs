@@ -10,7 +10,7 @@ namespace MelmeVel.Application.Interfaces;
 /// data values, per spec module 21. Long-running calls are meant to be driven through a
 /// <see cref="ProgressOperationRunner{TResult}"/> so the UI can display progress and cancellation.
 /// </summary>
-public interface ISearchService
+public partial interface ISearchService
 {
     /// <summary>Searches metadata (schema/table/column/view/routine/trigger names) across databases.</summary>
     Task<IReadOnlyList<SearchResultItem>> SearchMetadataAsync(string connectionId, string? schema, string pattern, bool matchAny, CancellationToken cancellationToken = default);

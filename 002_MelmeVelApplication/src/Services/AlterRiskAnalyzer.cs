@@ -48,14 +48,14 @@ public sealed class AlterRiskAnalyzer
         // Low index drop plus one Critical column drop gives Critical.
         var overall = findings.Count == 0 ? AlterRiskLevel.None : findings.Max(f => f.Level);
 
-        // Confirmation starts at Moderate, so index drops alone (Low) need none, while a dropped
+        // Confirmation starts at Medium, so index drops alone (Low) need none, while a dropped
         // foreign key does. The rebuild flag is set by any High or Critical finding, such as a
         // narrowed column, an engine change or a dropped column.
         return new AlterRiskAnalysis
         {
             OverallRisk = overall,
             Findings = findings,
-            RequiresConfirmation = overall >= AlterRiskLevel.Moderate,
+            RequiresConfirmation = overall >= AlterRiskLevel.Medium,
             RequiresTableRebuild = findings.Any(f => f.Level >= AlterRiskLevel.High)
         };
     }
@@ -97,7 +97,7 @@ public sealed class AlterRiskAnalyzer
             {
                 findings.Add(new AlterRiskFinding
                 {
-                    Level = AlterRiskLevel.Moderate,
+                    Level = AlterRiskLevel.Medium,
                     ObjectName = column.Name,
                     Description = $"Column '{column.Name}' changes from NULL-able to NOT NULL; existing NULL values will cause the ALTER to fail or be coerced.",
                     Recommendation = "Ensure no existing rows contain NULL in this column, or provide a DEFAULT value."
@@ -162,13 +162,13 @@ public sealed class AlterRiskAnalyzer
 
     private static void AnalyzeRemovedForeignKeys(TableDesignModel proposed, List<AlterRiskFinding> findings)
     {
-        // Dropped foreign keys are rated Moderate, which on its own is enough to require
+        // Dropped foreign keys are rated Medium, which on its own is enough to require
         // confirmation.
         foreach (var removedForeignKey in proposed.RemovedForeignKeyNames)
         {
             findings.Add(new AlterRiskFinding
             {
-                Level = AlterRiskLevel.Moderate,
+                Level = AlterRiskLevel.Medium,
                 ObjectName = removedForeignKey,
                 Description = $"Foreign key '{removedForeignKey}' will be dropped, removing referential integrity enforcement."
             });

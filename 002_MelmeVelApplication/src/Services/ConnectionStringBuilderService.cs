@@ -89,11 +89,11 @@ public sealed class ConnectionStringBuilderService
     /// </summary>
     private static string MapSslMode(SslMode sslMode) => sslMode switch
     {
-        SslMode.None => "None",
+        SslMode.Disabled => "None",
         SslMode.Preferred => "Preferred",
         SslMode.Required => "Required",
         SslMode.VerifyCA => "VerifyCA",
-        SslMode.VerifyFull => "VerifyFull",
+        SslMode.VerifyIdentity => "VerifyFull",
         _ => "Preferred"
     };
 

@@ -58,7 +58,7 @@ namespace MelmeVel.Core.Models
         /// <summary>
         /// Gets or sets the database server type (MySQL or MariaDB).
         /// </summary>
-        public ServerType ServerType { get; set; } = ServerType.MySQL;
+        public ServerType ServerType { get; set; } = ServerType.MySql;
 
         /// <summary>
         /// Gets or sets the character encoding set (e.g. utf8mb4).
