@@ -1,0 +1,35 @@
+using MelmeVel.Application.Interfaces;
+using MelmeVel.Core.Interfaces;
+using MelmeVel.Infrastructure.Connections;
+using MelmeVel.Infrastructure.Persistence;
+using MelmeVel.Infrastructure.Security;
+using MelmeVel.Infrastructure.Services;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace MelmeVel.Infrastructure.DependencyInjection;
+
+public static class InfrastructureServiceCollectionExtensions
+{
+    /// <summary>
+    /// Registers local storage, security and every server-side service. Call after AddApplication,
+    /// whose helpers these services use.
+    /// </summary>
+    public static IServiceCollection AddInfrastructure(this IServiceCollection services, IConfiguration configuration)
+    {
+        ArgumentNullException.ThrowIfNull(services);
+
+        services.AddSingleton<IPathService, PathService>();
+        services.AddSingleton<ISecretProtector, AesSecretProtector>();
+        services.AddSingleton<IConnectionRepository, JsonConnectionRepository>();
+        services.AddSingleton<ISettingsRepository, JsonSettingsRepository>();
+        services.AddSingleton<DatabaseMigrator>();
+        services.AddSingleton<MasterPasswordService>();
+        services.AddSingleton<MySqlConnectionFactory>();
+
+        services.AddSingleton<ISettingsService, SettingsService>();
+        services.AddSingleton<IConnectionService, ConnectionService>();
+
+        return services;
+    }
+}
