@@ -9,8 +9,10 @@ namespace MelmeVel.Infrastructure.Persistence;
 /// </summary>
 public sealed class JsonConnectionRepository : IConnectionRepository
 {
+    /// <summary>One lock for the process, so two repositories never interleave writes to the file.</summary>
+    private static readonly SemaphoreSlim FileLock = new(1, 1);
+
     private readonly IPathService _paths;
-    private readonly SemaphoreSlim _lock = new(1, 1);
 
     public JsonConnectionRepository(IPathService paths)
     {
@@ -19,14 +21,14 @@ public sealed class JsonConnectionRepository : IConnectionRepository
 
     public async Task<IReadOnlyList<ConnectionProfile>> GetAllAsync(CancellationToken cancellationToken = default)
     {
-        await _lock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await FileLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             return await LoadAsync(cancellationToken).ConfigureAwait(false);
         }
         finally
         {
-            _lock.Release();
+            FileLock.Release();
         }
     }
 
@@ -50,7 +52,7 @@ public sealed class JsonConnectionRepository : IConnectionRepository
 
     private async Task UpdateAsync(Action<List<ConnectionProfile>> change, CancellationToken cancellationToken)
     {
-        await _lock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await FileLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             var list = await LoadAsync(cancellationToken).ConfigureAwait(false);
@@ -59,7 +61,7 @@ public sealed class JsonConnectionRepository : IConnectionRepository
         }
         finally
         {
-            _lock.Release();
+            FileLock.Release();
         }
     }
 }
