@@ -29,6 +29,7 @@ public static class InfrastructureServiceCollectionExtensions
 
         services.AddSingleton<ISettingsService, SettingsService>();
         services.AddSingleton<IConnectionService, ConnectionService>();
+        services.AddSingleton<IMetadataService, MetadataService>();
 
         return services;
     }
