@@ -30,6 +30,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<ISettingsService, SettingsService>();
         services.AddSingleton<IConnectionService, ConnectionService>();
         services.AddSingleton<IMetadataService, MetadataService>();
+        services.AddSingleton<IQueryService, QueryService>();
 
         return services;
     }
