@@ -31,6 +31,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IConnectionService, ConnectionService>();
         services.AddSingleton<IMetadataService, MetadataService>();
         services.AddSingleton<IQueryService, QueryService>();
+        services.AddSingleton<IDataEditService, DataEditService>();
 
         return services;
     }

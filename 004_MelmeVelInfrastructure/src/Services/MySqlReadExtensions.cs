@@ -14,12 +14,7 @@ internal static class MySqlReadExtensions
     public static async Task<List<T>> ReadListAsync<T>(this MySqlConnection db, string sql, Func<MySqlDataReader, T> map,
         CancellationToken cancellationToken, params (string Name, object? Value)[] parameters)
     {
-        await using var command = new MySqlCommand(sql, db);
-        foreach (var (name, value) in parameters)
-        {
-            command.Parameters.AddWithValue(name, value ?? DBNull.Value);
-        }
-
+        await using var command = db.CreateCommand(sql, parameters);
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         var list = new List<T>();
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
@@ -28,6 +23,26 @@ internal static class MySqlReadExtensions
         }
 
         return list;
+    }
+
+    /// <summary>A command with its values bound as parameters (null as DBNull).</summary>
+    public static MySqlCommand CreateCommand(this MySqlConnection db, string sql, IEnumerable<(string Name, object? Value)> parameters)
+    {
+        var command = new MySqlCommand(sql, db);
+        foreach (var (name, value) in parameters)
+        {
+            command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+        }
+
+        return command;
+    }
+
+    /// <summary>The current row's values, with DBNull as null.</summary>
+    public static object?[] ReadRow(this MySqlDataReader reader)
+    {
+        var row = new object[reader.FieldCount];
+        reader.GetValues(row);
+        return Array.ConvertAll(row, v => v is DBNull ? null : (object?)v);
     }
 
     /// <summary>A column as text; binary-collated metadata columns arrive as bytes and are read as UTF-8.</summary>

@@ -135,9 +135,7 @@ public sealed class QueryService : IQueryService
                     result.ColumnNames = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToList();
                     while ((request.MaxRows <= 0 || rows.Count < request.MaxRows) && await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
                     {
-                        var row = new object?[reader.FieldCount];
-                        reader.GetValues(row!);
-                        rows.Add(Array.ConvertAll(row, v => v is DBNull ? null : v));
+                        rows.Add(reader.ReadRow());
                     }
                 }
                 while (await reader.NextResultAsync(cancellationToken).ConfigureAwait(false));
