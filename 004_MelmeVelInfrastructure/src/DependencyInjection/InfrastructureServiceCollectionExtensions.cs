@@ -32,6 +32,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IMetadataService, MetadataService>();
         services.AddSingleton<IQueryService, QueryService>();
         services.AddSingleton<IDataEditService, DataEditService>();
+        services.AddSingleton<IExportService, ExportService>();
 
         return services;
     }
