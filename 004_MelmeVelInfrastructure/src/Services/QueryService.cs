@@ -51,7 +51,7 @@ public sealed class QueryService : IQueryService
                     await db.ChangeDatabaseAsync(request.Database, cancellationToken).ConfigureAwait(false);
                 }
 
-                var transaction = request.UseExplicitTransaction
+                await using var transaction = request.UseExplicitTransaction
                     ? await db.BeginTransactionAsync(cancellationToken).ConfigureAwait(false)
                     : null;
                 foreach (var statement in SqlScriptSplitter.Split(request.SqlText))
