@@ -30,6 +30,9 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<ISettingsService, SettingsService>();
         services.AddSingleton<IConnectionService, ConnectionService>();
         services.AddSingleton<IMetadataService, MetadataService>();
+        services.AddSingleton<IQueryService, QueryService>();
+        services.AddSingleton<IDataEditService, DataEditService>();
+        services.AddSingleton<IExportService, ExportService>();
 
         return services;
     }
