@@ -4,6 +4,7 @@ using MelmeVel.Infrastructure.Connections;
 using MelmeVel.Infrastructure.Persistence;
 using MelmeVel.Infrastructure.Security;
 using MelmeVel.Infrastructure.Services;
+using MelmeVel.Stubs.LicenseServer;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -29,6 +30,11 @@ public static class InfrastructureServiceCollectionExtensions
 
         services.AddSingleton<ISettingsService, SettingsService>();
         services.AddSingleton<IConnectionService, ConnectionService>();
+        services.AddSingleton<IUserManagementService, UserManagementService>();
+        services.AddSingleton<IServerMonitorService, ServerMonitorService>();
+        services.AddSingleton<ISearchService, SearchService>();
+        services.AddSingleton<LicenseServerStandIn>();
+        services.AddSingleton<ILicenseService, LicenseService>();
 
         return services;
     }

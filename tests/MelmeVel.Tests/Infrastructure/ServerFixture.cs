@@ -9,6 +9,10 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
 
+// Every ServerFixture has its own service provider, yet all of them share one app data folder and
+// its connections.json; test classes run one at a time so that their writes there cannot collide.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MelmeVel.Tests.Infrastructure;
 
 /// <summary>
@@ -23,6 +27,9 @@ public sealed class ServerFixture : IAsyncLifetime
     {
         var root = Path.Combine(Path.GetTempPath(), "melmevel-tests-" + Environment.ProcessId);
         Directory.CreateDirectory(root);
+        // The app folder exists from the start, so tests that delete a file in it do not depend on
+        // another test class having saved something there first.
+        Directory.CreateDirectory(Path.Combine(root, MelmeVel.Core.Constants.AppConstants.AppDataFolderName));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
     }
 
@@ -46,6 +53,17 @@ public sealed class ServerFixture : IAsyncLifetime
         ServerType = ServerType.MariaDb,
         SslMode = SslMode.Disabled
     };
+
+    /// <summary>An unpooled connection to the test server under another account, opened by the caller.</summary>
+    public static MySqlConnection Direct(string userName, string password) => new(new MySqlConnectionStringBuilder
+    {
+        Server = Env("MELMEVEL_TEST_DB_HOST"),
+        Port = uint.Parse(Env("MELMEVEL_TEST_DB_PORT")),
+        UserID = userName,
+        Password = password,
+        SslMode = MySqlSslMode.None,
+        Pooling = false
+    }.ConnectionString);
 
     public ServiceProvider Services { get; } = BuildServices();
     public Guid ConnectionId { get; private set; }

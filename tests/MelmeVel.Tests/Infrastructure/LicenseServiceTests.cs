@@ -1,0 +1,53 @@
+using MelmeVel.Application.Interfaces;
+using MelmeVel.Core.Enums;
+using MelmeVel.Core.Exceptions;
+using MelmeVel.Core.Interfaces;
+using MelmeVel.Core.Models;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace MelmeVel.Tests.Infrastructure;
+
+public class LicenseServiceTests
+{
+    [Fact]
+    public async Task With_nothing_stored_the_licence_is_free_and_activation_and_trial_are_refused()
+    {
+        using var services = ServerFixture.BuildServices();
+        var licence = services.GetRequiredService<ILicenseService>();
+        var path = services.GetRequiredService<IPathService>().LicenseFilePath;
+        File.Delete(path);
+
+        var current = await licence.GetCurrentLicenseAsync();
+        Assert.Equal((LicenseType.Free, false), (current.Type, current.IsValid));
+
+        var refused = await Assert.ThrowsAsync<GalletiaDbException>(() => licence.ActivateLicenseAsync("ABCD-EFGH-IJKL-MNOP"));
+        Assert.Contains("licence server", refused.Message);
+        await Assert.ThrowsAsync<GalletiaDbException>(() => licence.StartTrialAsync());
+        Assert.False(File.Exists(path));
+        Assert.Equal(LicenseType.Free, (await licence.GetCurrentLicenseAsync()).Type);
+    }
+
+    [Fact]
+    public async Task An_expired_stored_licence_enables_nothing_and_deactivation_removes_it()
+    {
+        using var services = ServerFixture.BuildServices();
+        var licence = services.GetRequiredService<ILicenseService>();
+        var path = services.GetRequiredService<IPathService>().LicenseFilePath;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var expired = new LicenseInfo
+        {
+            Type = LicenseType.Professional,
+            IsValid = true,
+            ExpiresAtUtc = DateTime.UtcNow.AddDays(-1),
+            Entitlements = new() { ["SchemaCompare"] = true }
+        };
+        await File.WriteAllTextAsync(path, System.Text.Json.JsonSerializer.Serialize(expired));
+
+        Assert.Equal(LicenseType.Professional, (await licence.GetCurrentLicenseAsync()).Type);
+        Assert.False(await licence.IsFeatureEnabledAsync("SchemaCompare"));
+
+        await licence.DeactivateLicenseAsync();
+        Assert.False(File.Exists(path));
+        Assert.Equal(LicenseType.Free, (await licence.GetCurrentLicenseAsync()).Type);
+    }
+}
