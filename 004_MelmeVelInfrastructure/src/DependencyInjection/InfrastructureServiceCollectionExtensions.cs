@@ -4,6 +4,7 @@ using MelmeVel.Infrastructure.Connections;
 using MelmeVel.Infrastructure.Persistence;
 using MelmeVel.Infrastructure.Security;
 using MelmeVel.Infrastructure.Services;
+using MelmeVel.Stubs.LicenseServer;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -33,6 +34,11 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IQueryService, QueryService>();
         services.AddSingleton<IDataEditService, DataEditService>();
         services.AddSingleton<IExportService, ExportService>();
+        services.AddSingleton<IUserManagementService, UserManagementService>();
+        services.AddSingleton<IServerMonitorService, ServerMonitorService>();
+        services.AddSingleton<ISearchService, SearchService>();
+        services.AddSingleton<LicenseServerStandIn>();
+        services.AddSingleton<ILicenseService, LicenseService>();
 
         return services;
     }
