@@ -199,16 +199,16 @@ public partial class App : System.Windows.Application
         var settings = await settingsService.GetSettingsAsync().ConfigureAwait(true);
 
         // Only the Dark theme is available.
-        if (settings.Theme != ThemeMode.Dark)
+        if (settings.Theme != MelmeVel.Core.Enums.ThemeMode.Dark)
         {
-            settings.Theme = ThemeMode.Dark;
+            settings.Theme = MelmeVel.Core.Enums.ThemeMode.Dark;
             // A failed save leaves the stored theme unchanged, so the same correction is tried
             // again on the next start.
             try { await settingsService.SaveSettingsAsync(settings).ConfigureAwait(true); }
             catch { /* non-fatal: the dark theme is applied below regardless */ }
         }
 
-        Services.GetRequiredService<IThemeService>().ApplyTheme(ThemeMode.Dark);
+        Services.GetRequiredService<IThemeService>().ApplyTheme(MelmeVel.Core.Enums.ThemeMode.Dark);
         Services.GetRequiredService<ILocalizationService>().SetLanguage(settings.Language);
     }
 

@@ -38,7 +38,7 @@ public sealed partial class BackupViewModel : ObservableObject
     private Guid _connectionId;
 
     [ObservableProperty]
-    private BackupScope _scope = BackupScope.Schemas;
+    private BackupScope _scope = BackupScope.SelectedDatabases;
 
     [ObservableProperty]
     private string _destinationPath = string.Empty;
@@ -182,7 +182,7 @@ public sealed partial class BackupViewModel : ObservableObject
         var selected = Schemas.Where(s => s.IsSelected).Select(s => s.Name).ToList();
         // An empty selection is rejected only for schema scope; other scopes pass the empty list
         // through.
-        if (Scope == BackupScope.Schemas && selected.Count == 0)
+        if (Scope == BackupScope.SelectedDatabases && selected.Count == 0)
         {
             AppendLog("Select at least one database to back up.");
             return;

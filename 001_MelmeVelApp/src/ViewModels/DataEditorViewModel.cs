@@ -213,8 +213,8 @@ public sealed partial class DataEditorViewModel : DocumentViewModelBase
         var format = extension switch
         {
             ".json" => ExportFormat.Json,
-            ".xlsx" => ExportFormat.Excel,
-            ".sql" => ExportFormat.SqlInsert,
+            ".xlsx" => ExportFormat.Xlsx,
+            ".sql" => ExportFormat.Sql,
             ".tsv" => ExportFormat.Tsv,
             _ => ExportFormat.Csv
         };

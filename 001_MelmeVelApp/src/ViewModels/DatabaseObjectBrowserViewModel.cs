@@ -215,7 +215,7 @@ public sealed partial class DatabaseObjectBrowserViewModel : DocumentViewModelBa
                     // Procedures and functions come from one routine query. They are split by the
                     // RoutineType filter below, so both categories fetch the full list.
                     var routineType = SelectedCategory == DatabaseObjectCategory.Procedures
-                        ? ObjectType.StoredProcedure
+                        ? ObjectType.Procedure
                         : ObjectType.Function;
 
                     foreach (var r in (await _metadataService.GetRoutinesAsync(ConnectionId, Schema).ConfigureAwait(true))

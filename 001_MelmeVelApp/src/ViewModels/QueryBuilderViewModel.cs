@@ -149,7 +149,7 @@ public sealed partial class QueryBuilderViewModel : ObservableObject
         JoinType.Inner => "INNER JOIN",
         JoinType.Left => "LEFT JOIN",
         JoinType.Right => "RIGHT JOIN",
-        JoinType.FullOuter => "FULL OUTER JOIN",
+        JoinType.Full => "FULL OUTER JOIN",
         JoinType.Cross => "CROSS JOIN",
         _ => "JOIN"
     };

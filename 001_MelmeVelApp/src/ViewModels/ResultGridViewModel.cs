@@ -161,7 +161,7 @@ public sealed partial class ResultGridViewModel : ObservableObject
         ExportFormat format = extension switch
         {
             ".json" => ExportFormat.Json,
-            ".xlsx" => ExportFormat.Excel,
+            ".xlsx" => ExportFormat.Xlsx,
             ".sql" => ExportFormat.Sql,
             ".tsv" => ExportFormat.Tsv,
             ".xml" => ExportFormat.Xml,

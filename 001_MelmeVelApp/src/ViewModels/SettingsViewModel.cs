@@ -33,7 +33,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private ThemeMode _theme;
 
     [ObservableProperty]
-    private AppLanguage _language = AppLanguage.SystemDefault;
+    private AppLanguage _language = AppLanguage.Turkish;
 
     [ObservableProperty]
     private string _editorFontFamily = "Consolas";

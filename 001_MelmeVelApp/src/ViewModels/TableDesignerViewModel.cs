@@ -72,7 +72,7 @@ public sealed partial class TableDesignerViewModel : DocumentViewModelBase
     /// view model is resolved from DI (a constructor cannot carry these values
     /// without forcing a factory for every call site).
     /// </summary>
-    public async Task InitializeAsync(Guid connectionId, string schema, string? tableName)
+    public async Task InitializeAsync(Guid connectionId, string schema, string? tableName = null)
     {
         ConnectionId = connectionId;
         Schema = schema;

@@ -54,7 +54,7 @@ public sealed partial class EventEditorViewModel : ObservableObject
 
     public event EventHandler? RequestClose;
 
-    public void Initialize(Guid connectionId, string schema, EventInfo? existing)
+    public void Initialize(Guid connectionId, string schema, EventInfo? existing = null)
     {
         ConnectionId = connectionId;
         Schema = schema;

@@ -63,7 +63,7 @@ public sealed partial class RoutineEditorViewModel : ObservableObject
     public event EventHandler? RequestClose;
 
     /// <summary>Initializes for either a new or an existing routine.</summary>
-    public void Initialize(Guid connectionId, string schema, ObjectType routineType, RoutineInfo? existing)
+    public void Initialize(Guid connectionId, string schema, ObjectType routineType, RoutineInfo? existing = null)
     {
         ConnectionId = connectionId;
         Schema = schema;

@@ -41,7 +41,7 @@ public sealed partial class TriggerEditorViewModel : ObservableObject
 
     public event EventHandler? RequestClose;
 
-    public void Initialize(Guid connectionId, string schema, string tableName, TriggerInfo? existing)
+    public void Initialize(Guid connectionId, string schema, string tableName, TriggerInfo? existing = null)
     {
         ConnectionId = connectionId;
         Schema = schema;

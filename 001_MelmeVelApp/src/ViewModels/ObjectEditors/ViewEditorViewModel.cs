@@ -42,7 +42,7 @@ public sealed partial class ViewEditorViewModel : ObservableObject
 
     public event EventHandler? RequestClose;
 
-    public void Initialize(Guid connectionId, string schema, ViewInfo? existing)
+    public void Initialize(Guid connectionId, string schema, ViewInfo? existing = null)
     {
         ConnectionId = connectionId;
         Schema = schema;

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MelmeVel.App.ViewModels.Connection;
 using MelmeVel.App.Views.Dialogs;
 using MelmeVel.Application.Interfaces;
 using MelmeVel.Core.Enums;
