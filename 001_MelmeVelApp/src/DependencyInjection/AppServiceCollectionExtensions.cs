@@ -23,7 +23,14 @@ public static class AppServiceCollectionExtensions
         services.AddSingleton<TableDataWindowService>();
         services.AddSingleton<UserManagementWindowService>();
 
-        services.AddSingleton<MainWindow>();
+        // App.xaml shuts down only explicitly: the master password dialog can be the first window,
+        // and its closing must not end the program. Closing the main window does.
+        services.AddSingleton(sp =>
+        {
+            var window = new MainWindow(sp.GetRequiredService<MainViewModel>());
+            window.Closed += (_, _) => System.Windows.Application.Current.Shutdown();
+            return window;
+        });
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<ObjectTreeViewModel>();
 
