@@ -30,6 +30,9 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<ISettingsService, SettingsService>();
         services.AddSingleton<IConnectionService, ConnectionService>();
         services.AddSingleton<IMetadataService, MetadataService>();
+        services.AddSingleton<IDatabaseAdminService, DatabaseAdminService>();
+        services.AddSingleton<ITableDesignerService, TableDesignerService>();
+        services.AddSingleton<IObjectManagementService, ObjectManagementService>();
 
         return services;
     }
