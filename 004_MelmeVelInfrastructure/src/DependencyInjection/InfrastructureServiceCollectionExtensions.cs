@@ -39,6 +39,9 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<ISearchService, SearchService>();
         services.AddSingleton<LicenseServerStandIn>();
         services.AddSingleton<ILicenseService, LicenseService>();
+        services.AddSingleton<IDatabaseAdminService, DatabaseAdminService>();
+        services.AddSingleton<ITableDesignerService, TableDesignerService>();
+        services.AddSingleton<IObjectManagementService, ObjectManagementService>();
 
         return services;
     }
