@@ -30,6 +30,9 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<ISettingsService, SettingsService>();
         services.AddSingleton<IConnectionService, ConnectionService>();
         services.AddSingleton<IMetadataService, MetadataService>();
+        services.AddSingleton<IBackupService, BackupService>();
+        services.AddSingleton<IRestoreService, RestoreService>();
+        services.AddSingleton<ISchemaComparisonService, SchemaComparisonService>();
 
         return services;
     }
