@@ -8,7 +8,8 @@ namespace MelmeVel.Tests.Infrastructure;
 public class SchemaComparisonTests : IClassFixture<ServerFixture>, IAsyncLifetime
 {
     private const string Drop = "DROP DATABASE IF EXISTS mv7_cmp_src; DROP DATABASE IF EXISTS mv7_cmp_tgt; " +
-        "DROP DATABASE IF EXISTS mv7_data_src; DROP DATABASE IF EXISTS mv7_data_tgt;";
+        "DROP DATABASE IF EXISTS mv7_data_src; DROP DATABASE IF EXISTS mv7_data_tgt; " +
+        "DROP DATABASE IF EXISTS mv7_alt_src; DROP DATABASE IF EXISTS mv7_alt_tgt;";
     private readonly ServerFixture _fx;
     private readonly ISchemaComparisonService _service;
 
@@ -80,6 +81,43 @@ public class SchemaComparisonTests : IClassFixture<ServerFixture>, IAsyncLifetim
             TargetConnectionId = _fx.ConnectionId,
             TargetSchema = "mv7_cmp_tgt"
         }));
+    }
+
+    [Fact]
+    public async Task Column_order_keys_constraints_and_options_of_a_table_are_scripted_too()
+    {
+        await _fx.ExecAsync(
+            "CREATE DATABASE mv7_alt_src; USE mv7_alt_src;" +
+            "CREATE TABLE parent (id INT PRIMARY KEY, code CHAR(3), UNIQUE KEY uq_code (code));" +
+            "CREATE TABLE child (a INT NOT NULL AUTO_INCREMENT, b INT, c VARCHAR(5), p INT, PRIMARY KEY (a), KEY ix_bc (b, c), " +
+            "CONSTRAINT fk_p FOREIGN KEY (p) REFERENCES parent (id) ON DELETE CASCADE, CONSTRAINT chk_b CHECK (b > 0)) COMMENT 'src';" +
+            "CREATE DATABASE mv7_alt_tgt; USE mv7_alt_tgt;" +
+            "CREATE TABLE parent (id INT PRIMARY KEY, code CHAR(3));" +
+            "CREATE TABLE child (c VARCHAR(5), b INT NOT NULL, a INT NOT NULL, p INT, PRIMARY KEY (a, b), KEY ix_bc (c), " +
+            "CONSTRAINT fk_p FOREIGN KEY (p) REFERENCES parent (id), CONSTRAINT chk_b CHECK (b > 1));" +
+            "CREATE TRIGGER gone BEFORE INSERT ON child FOR EACH ROW SET NEW.b = 1;", inDatabase: false);
+        var request = new SchemaCompareRequestDto
+        {
+            SourceConnectionId = _fx.ConnectionId,
+            SourceSchema = "mv7_alt_src",
+            TargetConnectionId = _fx.ConnectionId,
+            TargetSchema = "mv7_alt_tgt",
+            CompareViews = false,
+            CompareRoutines = false,
+            CompareEvents = false
+        };
+
+        var diff = await _service.CompareAsync(request);
+        Assert.Equal(new[] { "child Modified", "parent Modified", "gone Removed" }, diff.ObjectDiffs.Select(d => $"{d.ObjectName} {d.ChangeType}"));
+        var child = diff.ObjectDiffs[0].DetailedChanges;
+        Assert.Contains("Column order differs", child);
+        Assert.Contains(child, c => c.StartsWith("Index PRIMARY changed"));
+        Assert.Contains(child, c => c.StartsWith("Constraint fk_p changed"));
+        Assert.Contains(child, c => c.StartsWith("Constraint chk_b changed"));
+        Assert.Contains(child, c => c.StartsWith("Table options changed"));
+
+        await _service.ApplySynchronizationScriptAsync(_fx.ConnectionId, diff.SynchronizationScript!);
+        Assert.Equal(0, (await _service.CompareAsync(request)).ChangedObjectCount);
     }
 
     [Fact]
