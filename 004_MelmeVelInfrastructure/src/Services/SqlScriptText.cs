@@ -9,7 +9,8 @@ namespace MelmeVel.Infrastructure.Services;
 
 /// <summary>
 /// Text shared by the dump and the synchronisation script: SQL literals for row values, the select
-/// list that reads them, CREATE statements without their definer and bodies wrapped in DELIMITER.
+/// list that reads them, CREATE statements without their definer and bodies wrapped in DELIMITER;
+/// and the running of one given statement, shared by the restore and the script apply.
 /// </summary>
 internal static partial class SqlScriptText
 {
