@@ -42,6 +42,9 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IDatabaseAdminService, DatabaseAdminService>();
         services.AddSingleton<ITableDesignerService, TableDesignerService>();
         services.AddSingleton<IObjectManagementService, ObjectManagementService>();
+        services.AddSingleton<IBackupService, BackupService>();
+        services.AddSingleton<IRestoreService, RestoreService>();
+        services.AddSingleton<ISchemaComparisonService, SchemaComparisonService>();
 
         return services;
     }

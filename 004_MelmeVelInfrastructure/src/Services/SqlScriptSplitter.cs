@@ -1,118 +1,116 @@
+using System.Text;
+
 namespace MelmeVel.Infrastructure.Services;
 
 /// <summary>
-/// Cuts a script into the statements a server runs one at a time, as the mysql client does: a
-/// delimiter inside quotes, backticks or comments does not end a statement, and a DELIMITER line at
-/// the start of a statement changes the delimiter (so routine bodies can hold semicolons).
+/// Splits a SQL script into statements as the mysql client does: a delimiter inside quotes,
+/// backticks or comments does not end a statement, and a DELIMITER line at the start of a statement
+/// changes the delimiter (for routine, trigger and event bodies).
 /// </summary>
 internal static class SqlScriptSplitter
 {
     /// <summary>
-    /// Yields each statement trimmed and without its delimiter. Statements holding nothing but
-    /// comments are skipped; executable comments (/*! … */) count as content and are kept.
+    /// The statements in order, trimmed and without their delimiter. Comments between statements are
+    /// dropped, comments inside one are kept, and executable comments (/*! ... */) always stay.
     /// </summary>
     public static IEnumerable<string> Split(string script)
     {
+        var statements = new List<string>();
+        var current = new StringBuilder();
         var delimiter = ";";
-        var start = 0;
-        var hasContent = false;
+        var blank = true;
         var i = 0;
+
+        void Emit()
+        {
+            var text = current.ToString().Trim();
+            if (text.Length > 0)
+            {
+                statements.Add(text);
+            }
+
+            current.Clear();
+            blank = true;
+        }
+
         while (i < script.Length)
         {
             var c = script[i];
-            if (!hasContent && (i == 0 || char.IsWhiteSpace(script[i - 1])) && TryReadDelimiterCommand(script, i, out var newDelimiter, out var lineEnd))
+            var next = i + 1 < script.Length ? script[i + 1] : '\0';
+
+            if (blank && c is 'D' or 'd' && IsDelimiterCommand(script, i))
             {
-                delimiter = newDelimiter;
-                i = start = lineEnd;
+                var end = script.IndexOf('\n', i);
+                end = end < 0 ? script.Length : end;
+                var argument = script[(i + "DELIMITER".Length)..end].Trim();
+                var space = argument.IndexOfAny([' ', '\t']);
+                delimiter = space < 0 ? argument : argument[..space];
+                if (delimiter.Length == 0)
+                {
+                    delimiter = ";";
+                }
+
+                current.Clear();
+                i = end;
                 continue;
             }
 
             if (c is '\'' or '"' or '`')
             {
-                i = SkipQuoted(script, i);
-                hasContent = true;
-            }
-            else if (c == '#' || (c == '-' && At(script, i + 1) == '-' && (i + 2 >= script.Length || char.IsWhiteSpace(script[i + 2]))))
-            {
-                var end = script.IndexOf('\n', i);
-                i = end < 0 ? script.Length : end + 1;
-            }
-            else if (c == '/' && At(script, i + 1) == '*')
-            {
-                hasContent |= At(script, i + 2) == '!' || (At(script, i + 2) == 'M' && At(script, i + 3) == '!');
-                var end = script.IndexOf("*/", i + 2, StringComparison.Ordinal);
-                i = end < 0 ? script.Length : end + 2;
-            }
-            else if (string.CompareOrdinal(script, i, delimiter, 0, delimiter.Length) == 0)
-            {
-                if (hasContent)
+                var start = i++;
+                while (i < script.Length)
                 {
-                    yield return script[start..i].Trim();
+                    if (script[i] == '\\' && c != '`')
+                    {
+                        i += 2;
+                        continue;
+                    }
+
+                    if (script[i++] == c)
+                    {
+                        break;
+                    }
                 }
 
-                i = start = i + delimiter.Length;
-                hasContent = false;
+                current.Append(script, start, Math.Min(i, script.Length) - start);
+                blank = false;
+                continue;
             }
-            else
-            {
-                hasContent |= !char.IsWhiteSpace(c);
-                i++;
-            }
-        }
 
-        if (hasContent)
-        {
-            yield return script[start..].Trim();
-        }
-    }
-
-    private static char At(string text, int index) => index < text.Length ? text[index] : '\0';
-
-    /// <summary>Index just past a quoted run; quotes double to escape, and in strings a backslash escapes too.</summary>
-    private static int SkipQuoted(string text, int open)
-    {
-        var quote = text[open];
-        var i = open + 1;
-        while (i < text.Length)
-        {
-            if (text[i] == '\\' && quote != '`')
+            var lineComment = c == '#' || (c == '-' && next == '-' && (i + 2 >= script.Length || char.IsWhiteSpace(script[i + 2])));
+            if (lineComment || (c == '/' && next == '*'))
             {
-                i += 2;
-            }
-            else if (text[i] == quote)
-            {
-                if (At(text, i + 1) != quote)
+                var end = lineComment ? script.IndexOf('\n', i) : script.IndexOf("*/", i + 2, StringComparison.Ordinal);
+                end = end < 0 ? script.Length : lineComment ? end : end + 2;
+                var executable = !lineComment && i + 2 < script.Length && (script[i + 2] == '!' || script.AsSpan(i + 2).StartsWith("M!"));
+                if (executable || !blank)
                 {
-                    return i + 1;
+                    current.Append(script, i, end - i);
+                    blank = false;
                 }
 
-                i += 2;
+                i = end;
+                continue;
             }
-            else
+
+            if (string.CompareOrdinal(script, i, delimiter, 0, delimiter.Length) == 0)
             {
-                i++;
+                Emit();
+                i += delimiter.Length;
+                continue;
             }
+
+            current.Append(c);
+            blank &= char.IsWhiteSpace(c);
+            i++;
         }
 
-        return text.Length;
+        Emit();
+        return statements;
     }
 
-    /// <summary>Reads "DELIMITER token" up to the end of its line.</summary>
-    private static bool TryReadDelimiterCommand(string text, int i, out string delimiter, out int lineEnd)
-    {
-        const string keyword = "DELIMITER";
-        delimiter = string.Empty;
-        lineEnd = i;
-        if (string.Compare(text, i, keyword, 0, keyword.Length, StringComparison.OrdinalIgnoreCase) != 0
-            || At(text, i + keyword.Length) is not (' ' or '\t'))
-        {
-            return false;
-        }
-
-        var end = text.IndexOf('\n', i);
-        lineEnd = end < 0 ? text.Length : end + 1;
-        var token = text[(i + keyword.Length)..(end < 0 ? text.Length : end)].Trim().Split(' ', '\t')[0];
-        delimiter = token;
-        return token.Length > 0;
-    }
+    private static bool IsDelimiterCommand(string script, int index) =>
+        string.Compare(script, index, "DELIMITER", 0, "DELIMITER".Length, StringComparison.OrdinalIgnoreCase) == 0
+        && index + "DELIMITER".Length < script.Length
+        && script[index + "DELIMITER".Length] is ' ' or '\t';
 }
