@@ -33,10 +33,6 @@ internal static partial class DdlText
         allowed.FirstOrDefault(a => string.Equals(a, value?.Trim(), StringComparison.OrdinalIgnoreCase))
         ?? throw new ValidationException($"{what} '{value}' is not one of {string.Join(", ", allowed)}.");
 
-    /// <summary>A quoted string literal with quotes and backslashes escaped.</summary>
-    public static string Literal(string value) =>
-        "'" + value.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("'", "''", StringComparison.Ordinal) + "'";
-
     /// <summary>
     /// Runs statements one by one on a fresh connection, inside the schema when one is given (so
     /// unqualified names in the user's bodies resolve there), then drops the cached metadata.

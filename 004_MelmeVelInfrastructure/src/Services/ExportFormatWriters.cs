@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Net;
-using System.Text;
 using System.Text.Json;
 using System.Xml;
 using MelmeVel.Core.Security;
@@ -213,33 +212,7 @@ internal sealed class SqlExportWriter(TextWriter output, int rowsPerBatch) : Exp
         }
     }
 
-    /// <summary>A value as an SQL literal, strings escaped as mysqldump does.</summary>
-    public static string Literal(object? value) => value switch
-    {
-        null => "NULL",
-        bool b => b ? "1" : "0",
-        byte[] { Length: 0 } => "''",
-        byte[] bytes => "0x" + Convert.ToHexString(bytes),
-        _ when IsNumber(value) => Text(value),
-        _ => "'" + Escape(Text(value)) + "'"
-    };
-
-    private static string Escape(string text)
-    {
-        var builder = new StringBuilder(text.Length + 8);
-        foreach (var c in text)
-        {
-            var escaped = c switch { '\\' => '\\', '\'' => '\'', '\0' => '0', '\n' => 'n', '\r' => 'r', '\x1a' => 'Z', _ => '\0' };
-            if (escaped == '\0')
-            {
-                builder.Append(c);
-            }
-            else
-            {
-                builder.Append('\\').Append(escaped);
-            }
-        }
-
-        return builder.ToString();
-    }
+    /// <summary>A value as an SQL literal; a TIME value keeps the server's own text form.</summary>
+    public static string Literal(object? value) =>
+        value is TimeSpan ? SqlScriptText.Quote(Text(value)) : SqlScriptText.Literal(value);
 }

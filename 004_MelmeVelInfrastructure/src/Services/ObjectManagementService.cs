@@ -62,7 +62,7 @@ public sealed class ObjectManagementService : IObjectManagementService
         var returns = routine.RoutineType == ObjectType.Function ? " RETURNS " + Required(routine.ReturnType, "Return type") : string.Empty;
         var access = DdlText.OneOf(routine.DataAccess, "Data access", "CONTAINS SQL", "NO SQL", "READS SQL DATA", "MODIFIES SQL DATA");
         var security = DdlText.OneOf(routine.SqlSecurity, "SQL security", "DEFINER", "INVOKER");
-        var comment = string.IsNullOrEmpty(routine.Comment) ? string.Empty : " COMMENT " + DdlText.Literal(routine.Comment);
+        var comment = string.IsNullOrEmpty(routine.Comment) ? string.Empty : " COMMENT " + SqlScriptText.Quote(routine.Comment);
         var body = Required(routine.Definition, "Routine body");
         var name = Name(schema, routine.Name);
         return RunAsync(connectionId, schema, cancellationToken,

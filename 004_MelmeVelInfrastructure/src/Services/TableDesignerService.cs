@@ -191,7 +191,7 @@ public sealed partial class TableDesignerService : ITableDesignerService
         options.AddRange(CharsetOptions(design));
         if (!string.IsNullOrEmpty(design.Comment))
         {
-            options.Add("COMMENT=" + DdlText.Literal(design.Comment));
+            options.Add("COMMENT=" + SqlScriptText.Quote(design.Comment));
         }
 
         return $"CREATE TABLE {TableName(design.Schema, design.Name)} (\n  {string.Join(",\n  ", lines)}\n){(options.Count > 0 ? " " + string.Join(" ", options) : "")};";
@@ -270,7 +270,7 @@ public sealed partial class TableDesignerService : ITableDesignerService
 
         if ((original.Comment ?? string.Empty) != (proposed.Comment ?? string.Empty))
         {
-            clauses.Add("COMMENT=" + DdlText.Literal(proposed.Comment ?? string.Empty));
+            clauses.Add("COMMENT=" + SqlScriptText.Quote(proposed.Comment ?? string.Empty));
         }
 
         if (!string.Equals(original.Name, proposed.Name, StringComparison.Ordinal))
@@ -310,7 +310,7 @@ public sealed partial class TableDesignerService : ITableDesignerService
                 throw new ValidationException($"Column '{column.Name}' needs a list of values.");
             }
 
-            sql += "(" + string.Join(",", column.EnumValues.Select(DdlText.Literal)) + ")";
+            sql += "(" + string.Join(",", column.EnumValues.Select(SqlScriptText.Quote)) + ")";
         }
         else if (MySqlDataTypes.SupportsPrecisionScale.Contains(type) && column.Precision is { } precision)
         {
@@ -346,7 +346,7 @@ public sealed partial class TableDesignerService : ITableDesignerService
             sql += column.IsNullable ? " NULL" : " NOT NULL";
             if (column.DefaultValue is not null)
             {
-                sql += " DEFAULT " + (column.IsDefaultExpression ? column.DefaultValue : DdlText.Literal(column.DefaultValue));
+                sql += " DEFAULT " + (column.IsDefaultExpression ? column.DefaultValue : SqlScriptText.Quote(column.DefaultValue));
             }
 
             if (column.IsAutoIncrement)
@@ -357,7 +357,7 @@ public sealed partial class TableDesignerService : ITableDesignerService
 
         if (!string.IsNullOrEmpty(column.Comment))
         {
-            sql += " COMMENT " + DdlText.Literal(column.Comment);
+            sql += " COMMENT " + SqlScriptText.Quote(column.Comment);
         }
 
         return sql;
