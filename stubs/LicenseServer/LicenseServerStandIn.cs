@@ -1,7 +1,7 @@
 // STAND-IN: this file stands in for the vendor's licence activation server, which cannot be
-// reached from this build. It issues nothing: every activation and every trial request is
-// refused with the message below. It is compiled into MelmeVel.Infrastructure through a
-// <Compile Include> item in MelmeVel.Infrastructure.csproj.
+// reached from this build. It issues nothing: every activation, every trial request and every
+// check of a stored licence is refused with the message below. It is compiled into
+// MelmeVel.Infrastructure through a <Compile Include> item in MelmeVel.Infrastructure.csproj.
 using MelmeVel.Core.Exceptions;
 using MelmeVel.Core.Models;
 
