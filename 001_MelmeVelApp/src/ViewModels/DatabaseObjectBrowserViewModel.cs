@@ -68,6 +68,7 @@ public sealed partial class DatabaseObjectBrowserViewModel : DocumentViewModelBa
     [RelayCommand]
     public async Task RefreshAsync()
     {
+        _metadataService.InvalidateCache(ConnectionId);
         await LoadObjectsAsync().ConfigureAwait(true);
     }
 

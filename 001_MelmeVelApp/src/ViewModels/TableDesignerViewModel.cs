@@ -225,8 +225,10 @@ public sealed partial class TableDesignerViewModel : DocumentViewModelBase
             Title = Name;
             // Clone copies each column's current Name into OriginalName, so the next Apply treats
             // the names just applied as the existing ones. Without this, a second Apply would diff
-            // against the state from load time.
+            // against the state from load time. The grid gets a copy too, so its rows are existing
+            // columns rather than new or renamed ones.
             _original = Clone(proposed);
+            ApplyDesignToFields(Clone(_original));
             IsNewTable = false;
         }
         catch (Exception ex)

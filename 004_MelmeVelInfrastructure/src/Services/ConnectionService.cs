@@ -64,7 +64,7 @@ public sealed class ConnectionService : IConnectionService
 
     public async Task<ConnectionTestResultDto> TestConnectionAsync(ConnectionDto connection, CancellationToken cancellationToken = default)
     {
-        // A saved profile lends its SSH secrets and, when none is typed, its password.
+        // A saved profile lends its SSH secrets and tunnel end and, when none is typed, its password.
         var saved = await _repository.GetByIdAsync(connection.Id, cancellationToken).ConfigureAwait(false);
         var profile = new ConnectionProfile
         {
@@ -86,7 +86,9 @@ public sealed class ConnectionService : IConnectionService
                     AuthenticationMethod = saved?.SshTunnel?.AuthenticationMethod ?? SshAuthenticationMethod.Password,
                     PrivateKeyPath = saved?.SshTunnel?.PrivateKeyPath,
                     EncryptedPasswordRef = saved?.SshTunnel?.EncryptedPasswordRef,
-                    EncryptedPassphraseRef = saved?.SshTunnel?.EncryptedPassphraseRef
+                    EncryptedPassphraseRef = saved?.SshTunnel?.EncryptedPassphraseRef,
+                    RemoteHost = saved?.SshTunnel?.RemoteHost,
+                    RemotePort = saved?.SshTunnel?.RemotePort
                 }
                 : null
         };

@@ -74,12 +74,14 @@ public sealed class DataEditService : IDataEditService
     public async Task UpdateRowAsync(Guid connectionId, string schema, string tableName, IReadOnlyDictionary<string, object?> keyValues,
         IReadOnlyDictionary<string, object?> newValues, CancellationToken cancellationToken = default)
     {
-        if (newValues.Count == 0)
+        // The editor sends every column of the row; a generated column refuses any value, so it is left out.
+        var generated = await GeneratedColumnsAsync(connectionId, schema, tableName, cancellationToken).ConfigureAwait(false);
+        var set = newValues.Where(pair => !generated.Contains(pair.Key)).Select((pair, i) => (Sql: SqlIdentifierEscaper.EscapeIdentifier(pair.Key) + " = @v" + i, Name: "@v" + i, pair.Value)).ToList();
+        if (set.Count == 0)
         {
             return;
         }
 
-        var set = newValues.Select((pair, i) => (Sql: SqlIdentifierEscaper.EscapeIdentifier(pair.Key) + " = @v" + i, Name: "@v" + i, pair.Value)).ToList();
         await ChangeByKeyAsync(connectionId, "UPDATE " + SqlIdentifierEscaper.EscapeQualifiedName(schema, tableName)
             + " SET " + string.Join(", ", set.Select(s => s.Sql)), keyValues, set.Select(s => (s.Name, s.Value)), cancellationToken).ConfigureAwait(false);
     }
@@ -112,5 +114,14 @@ public sealed class DataEditService : IDataEditService
         {
             throw new InvalidOperationException("No row matches the key values; it may have been changed or deleted meanwhile.");
         }
+    }
+
+    /// <summary>The table's generated columns, which take no value.</summary>
+    private async Task<HashSet<string>> GeneratedColumnsAsync(Guid connectionId, string schema, string tableName, CancellationToken cancellationToken)
+    {
+        await using var db = await _factory.OpenAsync(connectionId, cancellationToken).ConfigureAwait(false);
+        return (await db.ReadListAsync(
+            "SELECT COLUMN_NAME FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = @schema AND TABLE_NAME = @table AND COALESCE(GENERATION_EXPRESSION, '') <> ''",
+            r => r.Text("COLUMN_NAME")!, cancellationToken, ("@schema", schema), ("@table", tableName)).ConfigureAwait(false)).ToHashSet(StringComparer.OrdinalIgnoreCase);
     }
 }

@@ -14,13 +14,15 @@ namespace MelmeVel.Infrastructure.Services;
 public sealed class QueryService : IQueryService
 {
     private readonly MySqlConnectionFactory _factory;
+    private readonly IMetadataService _metadata;
 
     /// <summary>The server thread of the session running a script, by connection id.</summary>
     private readonly ConcurrentDictionary<Guid, int> _running = new();
 
-    public QueryService(MySqlConnectionFactory factory)
+    public QueryService(MySqlConnectionFactory factory, IMetadataService metadata)
     {
         _factory = factory;
+        _metadata = metadata;
     }
 
     public async Task<QueryExecutionResultDto> ExecuteAsync(QueryRequestDto request, CancellationToken cancellationToken = default)
@@ -76,6 +78,11 @@ public sealed class QueryService : IQueryService
             finally
             {
                 _running.TryRemove(KeyValuePair.Create(request.ConnectionId, thread));
+                // A statement without rows may have changed the schema, so cached metadata is dropped.
+                if (results.Any(r => r.ColumnNames.Count == 0))
+                {
+                    _metadata.InvalidateCache(request.ConnectionId);
+                }
             }
         }
 

@@ -206,8 +206,11 @@ public sealed partial class TableDesignerService : ITableDesignerService
         var dropFirst = new List<string>();
 
         var originalKeys = original.ForeignKeys.ToDictionary(f => f.Name, StringComparer.OrdinalIgnoreCase);
+        // The designer's rows carry no referenced schema; a key still naming its table keeps the schema it had.
+        string KeySchema(ForeignKeyInfo f) => originalKeys.TryGetValue(f.Name, out var old) && old.ReferencedTable == f.ReferencedTable
+            && !string.IsNullOrEmpty(old.ReferencedSchema) ? old.ReferencedSchema : schema;
         var changedKeys = proposed.ForeignKeys
-            .Where(f => originalKeys.TryGetValue(f.Name, out var old) && ForeignKeyDefinition(old, schema) != ForeignKeyDefinition(f, schema))
+            .Where(f => originalKeys.TryGetValue(f.Name, out var old) && ForeignKeyDefinition(old, schema) != ForeignKeyDefinition(f, KeySchema(f)))
             .ToList();
         dropFirst.AddRange(changedKeys.Select(f => "DROP FOREIGN KEY " + Id(originalKeys[f.Name].Name)));
         clauses.AddRange(proposed.RemovedForeignKeyNames.Select(n => "DROP FOREIGN KEY " + Id(n)));
@@ -256,7 +259,7 @@ public sealed partial class TableDesignerService : ITableDesignerService
         clauses.AddRange(Writable(proposed.Indexes).Where(i => !originalIndexes.ContainsKey(i.Name) || changedIndexes.Contains(i))
             .Select(i => "ADD " + IndexDefinition(i)));
         clauses.AddRange(proposed.ForeignKeys.Where(f => !originalKeys.ContainsKey(f.Name) || changedKeys.Contains(f))
-            .Select(f => "ADD " + ForeignKeyDefinition(f, schema)));
+            .Select(f => "ADD " + ForeignKeyDefinition(f, KeySchema(f))));
 
         if (!string.IsNullOrWhiteSpace(proposed.Engine) && !string.Equals(original.Engine, proposed.Engine, StringComparison.OrdinalIgnoreCase))
         {

@@ -53,4 +53,16 @@ public class DataEditServiceTests : IClassFixture<ServerFixture>
         await Assert.ThrowsAsync<InvalidOperationException>(() => _edit.DeleteRowAsync(id, db, "d it`ems", key));
         await Assert.ThrowsAsync<ArgumentException>(() => _edit.DeleteRowAsync(id, db, "d it`ems", new Dictionary<string, object?>()));
     }
+
+    [Fact]
+    public async Task An_update_sent_with_every_column_leaves_out_the_generated_ones()
+    {
+        await _fx.ExecAsync("CREATE TABLE d_gen (id INT PRIMARY KEY, a INT, twice INT AS (a * 2) VIRTUAL, next INT AS (a + 1) STORED);" +
+            "INSERT INTO d_gen (id, a) VALUES (1, 5)");
+
+        await _edit.UpdateRowAsync(_fx.ConnectionId, _fx.Database, "d_gen", new Dictionary<string, object?> { ["id"] = 1 },
+            new Dictionary<string, object?> { ["a"] = "6", ["twice"] = 10, ["next"] = 6 });
+
+        Assert.Equal("6|12|7", await _fx.ScalarAsync("SELECT CONCAT_WS('|', a, twice, next) FROM d_gen"));
+    }
 }

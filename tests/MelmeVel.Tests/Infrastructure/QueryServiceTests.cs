@@ -113,4 +113,15 @@ public class QueryServiceTests : IClassFixture<ServerFixture>
         Assert.Contains("select_type", plan.ColumnNames);
         Assert.NotEmpty(plan.Rows);
     }
+
+    [Fact]
+    public async Task A_schema_change_run_here_drops_the_cached_table_list()
+    {
+        var metadata = _fx.Get<IMetadataService>();
+        Assert.DoesNotContain(await metadata.GetTablesAsync(_fx.ConnectionId, _fx.Database), t => t.Name == "q_later");
+
+        Assert.True((await RunAsync("CREATE TABLE q_later (id INT)")).IsSuccess);
+
+        Assert.Contains(await metadata.GetTablesAsync(_fx.ConnectionId, _fx.Database), t => t.Name == "q_later");
+    }
 }

@@ -137,4 +137,26 @@ public class TableDesignerServiceTests : IClassFixture<ServerFixture>
             new EventInfo { Name = "e", IsRecurring = true, IntervalValue = 1, IntervalUnit = "HOUR DO SELECT 1", Statement = "SELECT 1" }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => admin.CreateDatabaseAsync(new CreateDatabaseRequest { ConnectionId = nowhere, DatabaseName = "mv5_x" }));
     }
+
+    [Fact]
+    public async Task A_foreign_key_to_another_schema_kept_as_the_designer_rows_send_it_is_unchanged()
+    {
+        var other = _fx.Database + "_ref";
+        await _fx.ExecAsync($"CREATE DATABASE `{other}`; CREATE TABLE `{other}`.parent (id INT PRIMARY KEY);" +
+            $"CREATE TABLE x_child (id INT PRIMARY KEY, pid INT, CONSTRAINT x_fk FOREIGN KEY (pid) REFERENCES `{other}`.parent (id))");
+        try
+        {
+            var original = await _designer.LoadDesignAsync(_fx.ConnectionId, _fx.Database, "x_child");
+            var proposed = await _designer.LoadDesignAsync(_fx.ConnectionId, _fx.Database, "x_child");
+            var key = proposed!.ForeignKeys[0];
+            proposed.ForeignKeys = [new ForeignKeyInfo { Name = key.Name, Columns = key.Columns, ReferencedTable = key.ReferencedTable,
+                ReferencedColumns = key.ReferencedColumns, OnDelete = key.OnDelete, OnUpdate = key.OnUpdate }];
+
+            Assert.Equal(string.Empty, await _designer.GenerateScriptAsync(original, proposed));
+        }
+        finally
+        {
+            await _fx.ExecAsync($"DROP TABLE x_child; DROP DATABASE `{other}`");
+        }
+    }
 }
