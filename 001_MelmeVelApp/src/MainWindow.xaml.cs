@@ -47,6 +47,17 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// Selects the node under a right click, so the context menu acts on that node.
+    /// </summary>
+    private void ObjectTree_OnPreviewMouseRightButtonDown(object? sender, MouseButtonEventArgs e)
+    {
+        if (GetTreeNodeFromEvent(e) is { } node)
+        {
+            node.IsSelected = true;
+        }
+    }
+
     private async void ObjectTree_OnMouseDoubleClick(object? sender, MouseButtonEventArgs e)
     {
         if (ViewModel is null)

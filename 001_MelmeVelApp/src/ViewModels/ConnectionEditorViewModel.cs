@@ -64,7 +64,7 @@ public sealed partial class ConnectionEditorViewModel : ObservableObject
 
     /// <summary>
     /// Tries the connection as edited. The Id is the profile's, so the service can use the saved
-    /// SSH secrets and, when none is typed, the saved password.
+    /// password and SSH secrets where none is typed.
     /// </summary>
     [RelayCommand]
     private async Task TestAsync()
@@ -88,6 +88,12 @@ public sealed partial class ConnectionEditorViewModel : ObservableObject
             SshHost = ssh.Host,
             SshPort = ssh.Port,
             SshUserName = ssh.Username,
+            SshAuthenticationMethod = ssh.AuthenticationMethod,
+            SshPassword = SshPassword,
+            SshPrivateKeyPath = ssh.PrivateKeyPath,
+            SshPassphrase = SshPassphrase,
+            SshRemoteHost = ssh.RemoteHost,
+            SshRemotePort = ssh.RemotePort,
             IsFavorite = p.IsFavorite,
             IsReadOnly = p.IsReadOnly,
             Color = p.Color,

@@ -66,9 +66,10 @@ public sealed partial class ConnectionManagerViewModel : ObservableObject
     {
         var editor = (ConnectionEditorViewModel)_serviceProvider.GetService(typeof(ConnectionEditorViewModel))!;
         editor.Initialize(null);
-        // The dialog is owned by the last window the application has open; when
-        // Application.Current is null, the window has no owner.
-        var window = new ConnectionEditorWindow(editor) { Owner = System.Windows.Application.Current?.Windows.OfType<Window>().LastOrDefault() };
+        // The dialog is owned by the last window the application has open, taken before the
+        // editor window joins that list; when Application.Current is null, the window has no owner.
+        var owner = System.Windows.Application.Current?.Windows.OfType<Window>().LastOrDefault();
+        var window = new ConnectionEditorWindow(editor) { Owner = owner };
         // ShowDialog returns true only when the editor accepts; on cancel it returns false or
         // null, and the list is not reloaded.
         if (window.ShowDialog() == true)
@@ -83,7 +84,8 @@ public sealed partial class ConnectionManagerViewModel : ObservableObject
         if (SelectedConnection is null) return;
         var editor = (ConnectionEditorViewModel)_serviceProvider.GetService(typeof(ConnectionEditorViewModel))!;
         editor.Initialize(SelectedConnection);
-        var window = new ConnectionEditorWindow(editor) { Owner = System.Windows.Application.Current?.Windows.OfType<Window>().LastOrDefault() };
+        var owner = System.Windows.Application.Current?.Windows.OfType<Window>().LastOrDefault();
+        var window = new ConnectionEditorWindow(editor) { Owner = owner };
         if (window.ShowDialog() == true)
         {
             await LoadAsync().ConfigureAwait(true);

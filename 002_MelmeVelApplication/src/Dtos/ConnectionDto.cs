@@ -44,6 +44,21 @@ public sealed class ConnectionDto
 
     public string? SshUserName { get; set; }
 
+    public SshAuthenticationMethod SshAuthenticationMethod { get; set; }
+
+    /// <summary>
+    /// The typed SSH password and key passphrase; null or empty uses the saved ones.
+    /// </summary>
+    public string? SshPassword { get; set; }
+
+    public string? SshPrivateKeyPath { get; set; }
+
+    public string? SshPassphrase { get; set; }
+
+    public string? SshRemoteHost { get; set; }
+
+    public int? SshRemotePort { get; set; }
+
     public bool IsFavorite { get; set; }
 
     public bool IsReadOnly { get; set; }

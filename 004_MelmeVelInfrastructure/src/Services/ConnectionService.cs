@@ -64,7 +64,7 @@ public sealed class ConnectionService : IConnectionService
 
     public async Task<ConnectionTestResultDto> TestConnectionAsync(ConnectionDto connection, CancellationToken cancellationToken = default)
     {
-        // A saved profile lends its SSH secrets and tunnel end and, when none is typed, its password.
+        // A saved profile lends the SSH secrets and the password that were not typed.
         var saved = await _repository.GetByIdAsync(connection.Id, cancellationToken).ConfigureAwait(false);
         var profile = new ConnectionProfile
         {
@@ -83,12 +83,12 @@ public sealed class ConnectionService : IConnectionService
                     Host = connection.SshHost ?? string.Empty,
                     Port = connection.SshPort ?? Core.Constants.AppConstants.DefaultSshPort,
                     Username = connection.SshUserName ?? string.Empty,
-                    AuthenticationMethod = saved?.SshTunnel?.AuthenticationMethod ?? SshAuthenticationMethod.Password,
-                    PrivateKeyPath = saved?.SshTunnel?.PrivateKeyPath,
-                    EncryptedPasswordRef = saved?.SshTunnel?.EncryptedPasswordRef,
-                    EncryptedPassphraseRef = saved?.SshTunnel?.EncryptedPassphraseRef,
-                    RemoteHost = saved?.SshTunnel?.RemoteHost,
-                    RemotePort = saved?.SshTunnel?.RemotePort
+                    AuthenticationMethod = connection.SshAuthenticationMethod,
+                    PrivateKeyPath = connection.SshPrivateKeyPath,
+                    EncryptedPasswordRef = string.IsNullOrEmpty(connection.SshPassword) ? saved?.SshTunnel?.EncryptedPasswordRef : _protector.Protect(connection.SshPassword),
+                    EncryptedPassphraseRef = string.IsNullOrEmpty(connection.SshPassphrase) ? saved?.SshTunnel?.EncryptedPassphraseRef : _protector.Protect(connection.SshPassphrase),
+                    RemoteHost = connection.SshRemoteHost,
+                    RemotePort = connection.SshRemotePort
                 }
                 : null
         };

@@ -74,6 +74,14 @@ public sealed partial class ObjectTreeViewModel : ObservableObject
         // Databases are loaded lazily through this loader, which the node runs when its children
         // are needed.
         node.SetChildLoader(LoadDatabasesAsync);
+        // A connection still open in the session (a reload after the Connection Manager connected
+        // it) shows connected, with its databases.
+        if (_sessionService.GetServerInfo(profile.Id) is { } info)
+        {
+            node.IsConnected = true;
+            node.Detail = $"{info.ServerType} {info.VersionString}";
+            node.IsExpanded = true;
+        }
         return node;
     }
 
@@ -85,6 +93,9 @@ public sealed partial class ObjectTreeViewModel : ObservableObject
         {
             var info = await _connectionService.OpenConnectionAsync(connectionId).ConfigureAwait(true);
             _sessionService.RegisterOpenConnection(connectionId, info);
+            // The tree may have been reloaded while the connection opened (the Connection Manager
+            // closing); the node it holds now for this connection is the one to update.
+            node = RootNodes.FirstOrDefault(n => n.ConnectionId == connectionId) ?? node;
             node.IsConnected = true;
             node.Detail = $"{info.ServerType} {info.VersionString}";
             // Children are invalidated before expanding so the databases are reloaded through the
@@ -121,6 +132,8 @@ public sealed partial class ObjectTreeViewModel : ObservableObject
             // Restores the host:port detail that ConnectAsync replaced with the server type and
             // version; a missing profile yields just ":".
             node.Detail = $"{node.ConnectionProfile?.Host}:{node.ConnectionProfile?.Port}";
+            // Collapsed first, so invalidating does not load the databases, and reopen, at once.
+            node.IsExpanded = false;
             node.InvalidateChildren();
             ConnectionClosed?.Invoke(connectionId);
         }
@@ -299,6 +312,7 @@ public sealed partial class ObjectTreeViewModel : ObservableObject
                     Schema = db.Name,
                     Detail = db.TableCount is { } t ? $"{t} tablo" : null
                 };
+                dbNode.SetChildLoader(LoadFoldersAsync);
                 connectionNode.Children.Add(dbNode);
             }
         }
@@ -307,6 +321,58 @@ public sealed partial class ObjectTreeViewModel : ObservableObject
             // A failure becomes a Placeholder child instead of an exception, so expanding the node
             // shows the message and a later refresh can retry.
             connectionNode.Children.Add(new TreeNodeViewModel("Error: " + ex.Message, TreeNodeKind.Placeholder));
+        }
+    }
+
+    /// <summary>Loader for a database node's children — a folder for each kind of object.</summary>
+    private Task LoadFoldersAsync(TreeNodeViewModel databaseNode)
+    {
+        databaseNode.Children.Clear();
+        foreach (var (name, kind) in ObjectFolders)
+        {
+            var folder = new TreeNodeViewModel(name, TreeNodeKind.Folder)
+            {
+                ConnectionId = databaseNode.ConnectionId,
+                Schema = databaseNode.Schema
+            };
+            folder.SetChildLoader(node => LoadObjectsAsync(node, kind));
+            databaseNode.Children.Add(folder);
+        }
+
+        return Task.CompletedTask;
+    }
+
+    private static readonly (string Name, TreeNodeKind Kind)[] ObjectFolders =
+    [
+        ("Tables", TreeNodeKind.Table), ("Views", TreeNodeKind.View), ("Procedures", TreeNodeKind.Procedure),
+        ("Functions", TreeNodeKind.Function), ("Triggers", TreeNodeKind.Trigger), ("Events", TreeNodeKind.Event)
+    ];
+
+    /// <summary>Loader for a folder's children — the database's objects of one kind.</summary>
+    private async Task LoadObjectsAsync(TreeNodeViewModel folder, TreeNodeKind kind)
+    {
+        folder.Children.Clear();
+        if (folder.ConnectionId is not { } connectionId || folder.Schema is not { } schema) return;
+        try
+        {
+            var names = kind switch
+            {
+                TreeNodeKind.Table => (await _metadataService.GetTablesAsync(connectionId, schema).ConfigureAwait(true)).Select(t => t.Name),
+                TreeNodeKind.View => (await _metadataService.GetViewsAsync(connectionId, schema).ConfigureAwait(true)).Select(v => v.Name),
+                TreeNodeKind.Trigger => (await _metadataService.GetTriggersAsync(connectionId, schema).ConfigureAwait(true)).Select(t => t.Name),
+                TreeNodeKind.Event => (await _metadataService.GetEventsAsync(connectionId, schema).ConfigureAwait(true)).Select(e => e.Name),
+                _ => (await _metadataService.GetRoutinesAsync(connectionId, schema).ConfigureAwait(true))
+                    .Where(r => r.RoutineType == (kind == TreeNodeKind.Procedure ? ObjectType.Procedure : ObjectType.Function))
+                    .Select(r => r.Name)
+            };
+            foreach (var name in names.Order())
+            {
+                folder.Children.Add(new TreeNodeViewModel(name, kind) { ConnectionId = connectionId, Schema = schema, ObjectName = name });
+            }
+        }
+        catch (Exception ex)
+        {
+            folder.Children.Add(new TreeNodeViewModel("Error: " + ex.Message, TreeNodeKind.Placeholder));
         }
     }
 

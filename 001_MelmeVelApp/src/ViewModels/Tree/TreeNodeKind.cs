@@ -1,7 +1,7 @@
 namespace MelmeVel.App.ViewModels.Tree;
 
 /// <summary>
-/// What a node of the object tree stands for. Connection and Folder nodes load children lazily;
+/// What a node of the object tree stands for. Connection, Database and Folder nodes load children lazily;
 /// Placeholder is the "loading" or error child shown in their place.
 /// </summary>
 public enum TreeNodeKind

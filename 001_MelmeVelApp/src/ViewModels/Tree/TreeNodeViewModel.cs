@@ -49,7 +49,7 @@ public sealed partial class TreeNodeViewModel : ObservableObject
         Name = name;
         Kind = kind;
 
-        // Connection and folder nodes start with a placeholder child so the tree shows an expander
+        // Connection, database and folder nodes start with a placeholder child so the tree shows an expander
         // before any children are loaded.
         if (kind != TreeNodeKind.Placeholder && CanHaveChildren(kind))
             Children.Add(CreatePlaceholderNode());
@@ -66,6 +66,9 @@ public sealed partial class TreeNodeViewModel : ObservableObject
         Children.Clear();
         if (CanHaveChildren(Kind))
             Children.Add(CreatePlaceholderNode());
+        // An expanded node gets no further expand, so it loads again at once.
+        if (IsExpanded && _loadChildren is not null)
+            _ = LoadAsync();
     }
 
     async private Task LoadAsync()
@@ -77,13 +80,15 @@ public sealed partial class TreeNodeViewModel : ObservableObject
         IsLoading = true;
         try
         {
+            var loading = Children.Where(c => c.Kind == TreeNodeKind.Placeholder).ToList();
             if (_loadChildren is not null)
                 await _loadChildren(this);
 
-            // Set only after the loader finishes without throwing; on failure the placeholder
-            // stays and a later expand retries.
-            _isLoaded = true;
-            RemovePlaceholderNodes();
+            // Only the "loading" placeholders go; a placeholder the loader added tells of its
+            // failure, so it stays and the node stays unloaded for a later expand to retry.
+            foreach (var placeholder in loading)
+                Children.Remove(placeholder);
+            _isLoaded = !Children.Any(c => c.Kind == TreeNodeKind.Placeholder);
         }
         finally
         {
@@ -91,19 +96,9 @@ public sealed partial class TreeNodeViewModel : ObservableObject
         }
     }
 
-    private void RemovePlaceholderNodes()
-    {
-        // Walks backwards so that removing an item does not shift the indexes still to be checked.
-        for (var index = Children.Count - 1; index >= 0; index--)
-        {
-            if (Children[index].Kind == TreeNodeKind.Placeholder)
-                Children.RemoveAt(index);
-        }
-    }
-
     private static TreeNodeViewModel CreatePlaceholderNode() => new("Yükleniyor...", TreeNodeKind.Placeholder);
 
-    private static bool CanHaveChildren(TreeNodeKind kind) => kind is TreeNodeKind.Connection or TreeNodeKind.Folder;
+    private static bool CanHaveChildren(TreeNodeKind kind) => kind is TreeNodeKind.Connection or TreeNodeKind.Database or TreeNodeKind.Folder;
 
     partial void OnIsExpandedChanged(bool value)
     {
