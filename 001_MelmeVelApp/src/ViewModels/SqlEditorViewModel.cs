@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MelmeVel.Application.Dtos;
 using MelmeVel.Application.Interfaces;
+using MelmeVel.Infrastructure.Services;
 
 namespace MelmeVel.App.ViewModels;
 
@@ -62,13 +63,13 @@ public sealed partial class SqlEditorViewModel : DocumentViewModelBase
     /// <summary>Runs the selected text; an empty selection runs nothing.</summary>
     public Task ExecuteSelectedAsync(string selectedText) => RunAsync(selectedText);
 
-    public Task ExecuteCurrentStatementAsync(string text, int caretOffset) => RunAsync(StatementAt(text, caretOffset));
+    public Task ExecuteCurrentStatementAsync(string text, int caretOffset) => RunAsync(SqlScriptSplitter.StatementAt(text, caretOffset));
 
     /// <summary>Shows the server's plan for the statement under the caret.</summary>
     public Task ExplainAsync(string text, int caretOffset)
     {
-        var sql = StatementAt(text, caretOffset);
-        return ExecuteAsync(sql, () => _queryService.ExplainAsync(ConnectionId, sql));
+        var sql = SqlScriptSplitter.StatementAt(text, caretOffset);
+        return ExecuteAsync(sql, () => _queryService.ExplainAsync(ConnectionId, sql, Schema));
     }
 
     private Task RunAsync(string sql) => ExecuteAsync(sql, () => _queryService.ExecuteAsync(
@@ -118,56 +119,5 @@ public sealed partial class SqlEditorViewModel : DocumentViewModelBase
         {
             IsExecuting = false;
         }
-    }
-
-    /// <summary>
-    /// The statement the caret is in: the text between two ';' that are not inside quotes or
-    /// comments. A caret in the blank space after a statement takes that statement, and a caret
-    /// before the first one takes the first.
-    /// </summary>
-    internal static string StatementAt(string text, int caretOffset)
-    {
-        var spans = new List<(int Start, int End)>();
-        var start = 0;
-        var quote = '\0';
-        for (var i = 0; i < text.Length; i++)
-        {
-            var c = text[i];
-            var next = i + 1 < text.Length ? text[i + 1] : '\0';
-            if (quote != '\0')
-            {
-                if (c == '\\' && quote != '`') i++;
-                else if (c == quote) quote = '\0';
-            }
-            else if (c is '\'' or '"' or '`') quote = c;
-            else if (c == '#' || (c == '-' && next == '-')) i = text.IndexOf('\n', i) is >= 0 and var eol ? eol : text.Length;
-            else if (c == '/' && next == '*') i = text.IndexOf("*/", i + 2, StringComparison.Ordinal) is >= 0 and var end ? end + 1 : text.Length;
-            else if (c == ';')
-            {
-                spans.Add((start, i));
-                start = i + 1;
-            }
-        }
-
-        spans.Add((start, text.Length));
-        var current = string.Empty;
-        foreach (var (s, e) in spans)
-        {
-            var statement = text[s..e];
-            var trimmed = statement.Trim();
-            if (trimmed.Length == 0)
-            {
-                continue;
-            }
-
-            if (s + statement.Length - statement.TrimStart().Length > caretOffset)
-            {
-                return current.Length > 0 ? current : trimmed;
-            }
-
-            current = trimmed;
-        }
-
-        return current;
     }
 }

@@ -223,12 +223,12 @@ public sealed partial class TableDesignerViewModel : DocumentViewModelBase
 
             StatusMessage = "Table design applied successfully.";
             Title = Name;
-            // Clone copies each column's current Name into OriginalName, so the next Apply treats
-            // the names just applied as the existing ones. Without this, a second Apply would diff
-            // against the state from load time. The grid gets a copy too, so its rows are existing
-            // columns rather than new or renamed ones.
-            _original = Clone(proposed);
-            ApplyDesignToFields(Clone(_original));
+            // The baseline and the grid are reloaded from the server, so the next Apply diffs
+            // against the table as it now is (renamed columns included) rather than the state
+            // from load time.
+            var applied = await _tableDesignerService.LoadDesignAsync(ConnectionId, Schema, proposed.Name).ConfigureAwait(true);
+            _original = Clone(applied);
+            ApplyDesignToFields(applied);
             IsNewTable = false;
         }
         catch (Exception ex)

@@ -2,6 +2,7 @@ using System.Data;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using MelmeVel.App.Helpers;
 using MelmeVel.App.ViewModels;
 
 namespace MelmeVel.App.Views;
@@ -12,6 +13,8 @@ public partial class DataEditorView : UserControl
     public DataEditorView()
     {
         InitializeComponent();
+        Grid.AutoGeneratingColumn += DataGridHelper.ShowExactColumnName;
+        DataGridHelper.CommitEditsFirst(this, Grid);
     }
 
     private void DeleteRowsButton_OnClick(object sender, RoutedEventArgs e)

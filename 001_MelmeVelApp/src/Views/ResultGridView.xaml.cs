@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using MelmeVel.App.Helpers;
 using MelmeVel.App.ViewModels;
 
 namespace MelmeVel.App.Views;
@@ -9,6 +10,7 @@ public partial class ResultGridView : UserControl
     public ResultGridView()
     {
         InitializeComponent();
+        ResultsGrid.AutoGeneratingColumn += DataGridHelper.ShowExactColumnName;
     }
 
     private void ResultsDataGrid_OnSelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using MelmeVel.App.Helpers;
 using MelmeVel.App.ViewModels;
 using MelmeVel.Core.Models;
 
@@ -11,6 +12,7 @@ public partial class TableDesignerView : UserControl
     public TableDesignerView()
     {
         InitializeComponent();
+        DataGridHelper.CommitEditsFirst(this, ColumnsGrid, IndexesGrid, ForeignKeysGrid);
     }
 
     private TableDesignerViewModel? ViewModel => DataContext as TableDesignerViewModel;

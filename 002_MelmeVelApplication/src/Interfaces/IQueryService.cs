@@ -11,5 +11,8 @@ public interface IQueryService
     /// </summary>
     Task CancelRunningQueryAsync(Guid connectionId, CancellationToken cancellationToken = default);
 
-    Task<QueryExecutionResultDto> ExplainAsync(Guid connectionId, string sqlText, CancellationToken cancellationToken = default);
+    /// <summary>
+    /// Runs EXPLAIN for the first statement, in <paramref name="database"/> when one is given.
+    /// </summary>
+    Task<QueryExecutionResultDto> ExplainAsync(Guid connectionId, string sqlText, string? database = null, CancellationToken cancellationToken = default);
 }

@@ -109,11 +109,11 @@ public sealed class QueryService : IQueryService
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
 
-    public Task<QueryExecutionResultDto> ExplainAsync(Guid connectionId, string sqlText, CancellationToken cancellationToken = default)
+    public Task<QueryExecutionResultDto> ExplainAsync(Guid connectionId, string sqlText, string? database = null, CancellationToken cancellationToken = default)
     {
         var statement = SqlScriptSplitter.Split(sqlText).FirstOrDefault()
             ?? throw new ArgumentException("There is no statement to explain.", nameof(sqlText));
-        return ExecuteAsync(new QueryRequestDto { ConnectionId = connectionId, SqlText = "EXPLAIN " + statement, MaxRows = 0 }, cancellationToken);
+        return ExecuteAsync(new QueryRequestDto { ConnectionId = connectionId, Database = database, SqlText = "EXPLAIN " + statement, MaxRows = 0 }, cancellationToken);
     }
 
     /// <summary>

@@ -7,15 +7,33 @@ namespace MelmeVel.Infrastructure.Services;
 /// backticks or comments does not end a statement, and a DELIMITER line at the start of a statement
 /// changes the delimiter (for routine, trigger and event bodies).
 /// </summary>
-internal static class SqlScriptSplitter
+public static class SqlScriptSplitter
 {
     /// <summary>
     /// The statements in order, trimmed and without their delimiter. Comments between statements are
     /// dropped, comments inside one are kept, and executable comments (/*! ... */) always stay.
     /// </summary>
-    public static IEnumerable<string> Split(string script)
+    public static IEnumerable<string> Split(string script) => Locate(script).Select(s => s.Text);
+
+    /// <summary>
+    /// The statement the caret is in, as a script that splits into that one statement: one read
+    /// under another delimiter comes with its DELIMITER line. A caret in the blank space after a
+    /// statement takes that statement, and a caret before the first one takes the first.
+    /// </summary>
+    public static string StatementAt(string script, int caretOffset)
     {
-        var statements = new List<string>();
+        var statements = Locate(script);
+        var (_, text, delimiter) = statements.LastOrDefault(s => s.Start <= caretOffset, statements.FirstOrDefault());
+        return text is null ? string.Empty : delimiter == ";" ? text : $"DELIMITER {delimiter}\n{text}{delimiter}";
+    }
+
+    /// <summary>
+    /// The statements of <see cref="Split"/>, each with the offset where its text starts and the
+    /// delimiter that ended it.
+    /// </summary>
+    private static List<(int Start, string Text, string Delimiter)> Locate(string script)
+    {
+        var statements = new List<(int Start, string Text, string Delimiter)>();
         var current = new StringBuilder();
         var delimiter = ";";
         var blank = true;
@@ -23,10 +41,12 @@ internal static class SqlScriptSplitter
 
         void Emit()
         {
-            var text = current.ToString().Trim();
+            var raw = current.ToString();
+            var text = raw.Trim();
             if (text.Length > 0)
             {
-                statements.Add(text);
+                // The text runs unbroken up to the delimiter, so its start follows from its end.
+                statements.Add((Math.Min(i, script.Length) - (raw.Length - raw.TrimEnd().Length) - text.Length, text, delimiter));
             }
 
             current.Clear();

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using MelmeVel.Application.Dtos;
 using MelmeVel.Application.Interfaces;
+using MelmeVel.Infrastructure.Services;
 
 namespace MelmeVel.Tests.Infrastructure;
 
@@ -101,11 +102,22 @@ public class QueryServiceTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task Explain_returns_the_plan_of_a_select()
+    public void The_statement_at_the_caret_spans_a_DELIMITER_block()
+    {
+        const string script = "SELECT 1;\nDELIMITER $$\nCREATE PROCEDURE p() BEGIN SELECT 2; SELECT 3; END$$\nDELIMITER ;\n  SELECT 4;  ";
+
+        Assert.Equal("SELECT 1", SqlScriptSplitter.StatementAt(script, 0));
+        var body = SqlScriptSplitter.StatementAt(script, script.IndexOf("SELECT 2"));
+        Assert.Equal("CREATE PROCEDURE p() BEGIN SELECT 2; SELECT 3; END", Assert.Single(SqlScriptSplitter.Split(body)));
+        Assert.Equal("SELECT 4", SqlScriptSplitter.StatementAt(script, script.Length));
+    }
+
+    [Fact]
+    public async Task Explain_returns_the_plan_of_a_select_in_the_given_database()
     {
         await _fx.ExecAsync("CREATE TABLE q_plan (id INT PRIMARY KEY)");
 
-        var result = await _query.ExplainAsync(_fx.ConnectionId, $"SELECT * FROM `{_fx.Database}`.q_plan WHERE id = 1;");
+        var result = await _query.ExplainAsync(_fx.ConnectionId, "SELECT * FROM q_plan WHERE id = 1;", _fx.Database);
 
         var plan = Assert.Single(result.Statements);
         Assert.True(plan.IsSuccess, plan.ErrorMessage);
