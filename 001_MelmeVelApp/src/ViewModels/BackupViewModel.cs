@@ -147,17 +147,6 @@ public sealed partial class BackupViewModel : ObservableObject
         }
     }
 
-    partial void OnConnectionIdChanged(Guid value)
-    {
-        if (value != Guid.Empty)
-        {
-            // Fire-and-forget: InitializeAsync also calls LoadSchemasAsync right after setting
-            // ConnectionId, so a new connection can start two overlapping loads into the same
-            // collection.
-            _ = LoadSchemasAsync();
-        }
-    }
-
     [RelayCommand]
     private async Task BrowseAsync()
     {

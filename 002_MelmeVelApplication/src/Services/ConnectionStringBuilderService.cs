@@ -69,6 +69,9 @@ public sealed class ConnectionStringBuilderService
         AppendPair(builder, "UseCompression", profile.UseCompression.ToString());
         AppendPair(builder, "AllowUserVariables", "true");
         AppendPair(builder, "AllowPublicKeyRetrieval", "true");
+        // Values are read as the server stores them: TINYINT(1) as a number, CHAR(36) as text.
+        AppendPair(builder, "TreatTinyAsBoolean", "false");
+        AppendPair(builder, "GuidFormat", "None");
 
         if (profile.UseKeepAlive)
         {

@@ -6,6 +6,7 @@ using MelmeVel.Core.Exceptions;
 using MelmeVel.Core.Models;
 using MelmeVel.Core.Security;
 using MelmeVel.Infrastructure.Connections;
+using MySqlConnector;
 
 namespace MelmeVel.Infrastructure.Services;
 
@@ -65,7 +66,7 @@ public sealed class ObjectManagementService : IObjectManagementService
         var comment = string.IsNullOrEmpty(routine.Comment) ? string.Empty : " COMMENT " + SqlScriptText.Quote(routine.Comment);
         var body = Required(routine.Definition, "Routine body");
         var name = Name(schema, routine.Name);
-        return RunAsync(connectionId, schema, cancellationToken,
+        return ReplaceAsync(connectionId, schema, routine.Name, routine.RoutineType, cancellationToken,
             $"DROP {kind} IF EXISTS {name}",
             $"CREATE {kind} {name}({string.Join(", ", parameters)}){returns} {(routine.IsDeterministic ? "" : "NOT ")}DETERMINISTIC " +
             $"{access} SQL SECURITY {security}{comment}\n{body}");
@@ -79,12 +80,13 @@ public sealed class ObjectManagementService : IObjectManagementService
         _names.RequireName(trigger.Name, "Trigger name");
         var timing = DdlText.OneOf(trigger.Timing, "Trigger timing", "BEFORE", "AFTER");
         var action = DdlText.OneOf(trigger.Event, "Trigger event", "INSERT", "UPDATE", "DELETE");
-        var table = Name(schema, Required(trigger.TableName, "Trigger table"));
+        var table = SqlIdentifierEscaper.EscapeIdentifier(Required(trigger.TableName, "Trigger table"));
         var body = Required(trigger.Statement, "Trigger statement");
-        var name = Name(schema, trigger.Name);
-        return RunAsync(connectionId, schema, cancellationToken,
-            $"DROP TRIGGER IF EXISTS {name}",
-            $"CREATE TRIGGER {name} {timing} {action} ON {table} FOR EACH ROW\n{body}");
+        // The server keeps this text as written, and backups and sync scripts reuse it, so the
+        // trigger and its table are named without the database (the session is in it).
+        return ReplaceAsync(connectionId, schema, trigger.Name, ObjectType.Trigger, cancellationToken,
+            $"DROP TRIGGER IF EXISTS {Name(schema, trigger.Name)}",
+            $"CREATE TRIGGER {SqlIdentifierEscaper.EscapeIdentifier(trigger.Name)} {timing} {action} ON {table} FOR EACH ROW\n{body}");
     }
 
     public Task DropTriggerAsync(Guid connectionId, string schema, string triggerName, CancellationToken cancellationToken = default) =>
@@ -147,4 +149,32 @@ public sealed class ObjectManagementService : IObjectManagementService
 
     private Task RunAsync(Guid connectionId, string schema, CancellationToken cancellationToken, params string[] statements) =>
         DdlText.RunAsync(_factory, _metadata, connectionId, schema, cancellationToken, statements);
+
+    /// <summary>
+    /// Drops an object and creates it anew. When the server rejects the new text, the object's
+    /// definition read before the drop is run again, so the object that was there stays.
+    /// </summary>
+    private async Task ReplaceAsync(Guid connectionId, string schema, string name, ObjectType type, CancellationToken cancellationToken,
+        string drop, string create)
+    {
+        string? previous = null;
+        try
+        {
+            previous = await _metadata.GetCreateStatementAsync(connectionId, schema, name, type, cancellationToken).ConfigureAwait(false);
+        }
+        catch (MySqlException ex) when (ex.ErrorCode is MySqlErrorCode.StoredProcedureDoesNotExist or MySqlErrorCode.TriggerDoesNotExist)
+        {
+            // A new object: nothing to put back.
+        }
+
+        try
+        {
+            await RunAsync(connectionId, schema, cancellationToken, drop, create).ConfigureAwait(false);
+        }
+        catch (MySqlException) when (previous is not null)
+        {
+            await RunAsync(connectionId, schema, cancellationToken, previous).ConfigureAwait(false);
+            throw;
+        }
+    }
 }

@@ -2,6 +2,7 @@ using MelmeVel.Application.Dtos;
 using MelmeVel.Application.Interfaces;
 using MelmeVel.Core.Enums;
 using MelmeVel.Core.Exceptions;
+using MelmeVel.Core.Models;
 
 namespace MelmeVel.Tests.Infrastructure;
 
@@ -24,10 +25,17 @@ public class BackupRestoreTests : IClassFixture<ServerFixture>, IAsyncLifetime
             "(1, 'it''s a \"quote\"; -- no comment', 0x00FF0A275C, 12.50, '2024-02-29 13:45:01.123', 'back\\\\slash\\nnew line\\0nul')," +
             "(2, NULL, NULL, NULL, NULL, 'ünïcödé ✓ 𝄞 şğ')," +
             "(3, '/* x */ DELIMITER ;;', '', -0.01, '1999-12-31 23:59:59', '');" +
+            "CREATE TABLE flags (id INT PRIMARY KEY, t TINYINT(1), g CHAR(36));" +
+            "INSERT INTO flags VALUES (1, 5, 'abc'), (2, -1, 'A1B2C3D4-E5F6-4711-8899-AABBCCDDEEFF');" +
             "CREATE VIEW item_names AS SELECT id, name FROM items;" +
             "CREATE PROCEDURE count_items(OUT n INT) BEGIN SELECT COUNT(*) INTO n FROM items; END;" +
-            "CREATE TRIGGER items_note BEFORE INSERT ON items FOR EACH ROW BEGIN IF NEW.note IS NULL THEN SET NEW.note = 'auto'; END IF; END;" +
             "CREATE EVENT purge_items ON SCHEDULE EVERY 1 DAY DISABLE DO DELETE FROM items WHERE id < 0", inDatabase: false);
+        // Made as the trigger editor makes it, so the restore under another name shows it is not tied to this database.
+        await _fx.Get<IObjectManagementService>().CreateOrAlterTriggerAsync(_fx.ConnectionId, "mv7_bk_src", new TriggerInfo
+        {
+            Name = "items_note", TableName = "items", Timing = "BEFORE", Event = "INSERT",
+            Statement = "BEGIN IF NEW.note IS NULL THEN SET NEW.note = 'auto'; END IF; END"
+        });
     }
 
     public async Task DisposeAsync()
@@ -66,6 +74,8 @@ public class BackupRestoreTests : IClassFixture<ServerFixture>, IAsyncLifetime
         Assert.Equal(3L, await ScalarAsync(
             "SELECT COUNT(*) FROM mv7_bk_src.items a JOIN mv7_bk_copy.items b ON a.id = b.id AND BINARY a.name <=> BINARY b.name " +
             "AND a.data <=> b.data AND a.price <=> b.price AND a.made <=> b.made AND BINARY a.note <=> BINARY b.note AND a.doubled = b.doubled"));
+        Assert.Equal(2L, await ScalarAsync(
+            "SELECT COUNT(*) FROM mv7_bk_src.flags a JOIN mv7_bk_copy.flags b ON a.id = b.id AND a.t = b.t AND BINARY a.g = BINARY b.g"));
         Assert.Equal(3L, await ScalarAsync("SELECT COUNT(*) FROM mv7_bk_copy.item_names"));
         Assert.Equal("count_items,item_names,items_note,purge_items", await ScalarAsync(
             "SELECT GROUP_CONCAT(n ORDER BY BINARY n) FROM (" +

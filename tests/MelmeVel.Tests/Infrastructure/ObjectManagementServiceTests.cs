@@ -73,6 +73,11 @@ public class ObjectManagementServiceTests : IClassFixture<ServerFixture>
         Assert.Equal(15L, Convert.ToInt64(await _fx.ScalarAsync("SELECT r_calc(5)")));
         Assert.Equal("bigint(20)", Assert.Single(await _metadata.GetRoutinesAsync(_id, _db), r => r.RoutineType == ObjectType.Function).ReturnType);
 
+        // A body the server rejects leaves the procedure as it was.
+        proc.Definition = "INSERT INTO r_log VALUES (";
+        await Assert.ThrowsAsync<MySqlConnector.MySqlException>(() => _objects.CreateOrAlterRoutineAsync(_id, _db, proc));
+        Assert.Contains("n * 2", await _metadata.GetCreateStatementAsync(_id, _db, "r_calc", ObjectType.Procedure));
+
         await _objects.DropRoutineAsync(_id, _db, "r_calc", ObjectType.Procedure);
         Assert.Equal(ObjectType.Function, Assert.Single(await _metadata.GetRoutinesAsync(_id, _db)).RoutineType);
         await _objects.DropRoutineAsync(_id, _db, "r_calc", ObjectType.Function);
