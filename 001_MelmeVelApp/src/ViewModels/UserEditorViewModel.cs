@@ -15,6 +15,9 @@ public sealed partial class UserEditorViewModel : ObservableObject
     private readonly IUserManagementService _userManagementService;
     private readonly IDialogService _dialogService;
 
+    /// <summary>The privileges the boxes gave when an edit opened; Save applies them only if they changed.</summary>
+    private string? _openedGrants;
+
     [ObservableProperty]
     private Guid _connectionId;
 
@@ -104,6 +107,7 @@ public sealed partial class UserEditorViewModel : ObservableObject
         ConfirmPassword = string.Empty;
         // Password fields are cleared so an edit does not resend a password unless one is typed.
         ApplyExistingGrants(user.Grants);
+        _openedGrants = GrantsText(BuildGlobalGrants());
         return Task.CompletedTask;
     }
 
@@ -132,11 +136,17 @@ public sealed partial class UserEditorViewModel : ObservableObject
         }
 
         var grants = BuildGlobalGrants();
+        if (IsEditMode && GrantsText(grants) == _openedGrants)
+        {
+            grants = [];
+        }
+
         IsBusy = true;
         try
         {
-            // With no privileges selected, a new user is created bare, and an edited user only
-            // gets a password change if one was entered. Either way it reports success.
+            // With no privileges selected, a new user is created bare, and an edited user whose
+            // boxes are as they opened only gets a password change if one was entered. Either way
+            // it reports success.
             if (grants.Count == 0)
             {
                 if (!IsEditMode)
@@ -210,42 +220,39 @@ public sealed partial class UserEditorViewModel : ObservableObject
             grants = Array.Empty<GrantInfo>();
         }
 
-        // USAGE is dropped because it carries no rights. A user holding only USAGE counts as
-        // having no grants and falls into the default below.
+        // Only global grants are shown. USAGE is dropped because it carries no rights, so a user
+        // holding only USAGE counts as having no global privileges.
         var tokens = grants
-            .Where(g => g != null && !string.IsNullOrWhiteSpace(g.Privilege))
+            .Where(g => g != null && !string.IsNullOrWhiteSpace(g.Privilege) && g.Level == PrivilegeLevel.Global)
             .Where(g => !string.Equals(g.Privilege, "USAGE", StringComparison.OrdinalIgnoreCase))
             .ToList();
 
-        // With nothing left to show, the editor defaults to all global privileges rather than an
-        // empty selection.
         if (tokens.Count == 0)
         {
-            GrantGlobalPrivileges = true;
-            GrantAllGlobal = true;
+            GrantGlobalPrivileges = false;
             return;
         }
 
         GrantGlobalPrivileges = true;
-        // Any grant whose text contains "ALL" at global or database level checks the
-        // all-privileges box. The individual boxes are then left at whatever values they held
-        // before.
-        if (tokens.Any(g => g.Privilege!.Contains("ALL", StringComparison.OrdinalIgnoreCase)
-            && (g.Level == PrivilegeLevel.Global || g.Level == PrivilegeLevel.Database)))
+        bool Has(string privilege) => tokens.Any(g => string.Equals(g.Privilege, privilege, StringComparison.OrdinalIgnoreCase));
+
+        // A global ALL PRIVILEGES checks the all-privileges box. The individual boxes are then left
+        // at whatever values they held before.
+        if (Has("ALL PRIVILEGES"))
         {
             GrantAllGlobal = true;
             return;
         }
 
-        // From here on each box reflects a substring match over every remaining grant. For
-        // example, a "SELECT, INSERT" row at any level checks both SELECT and INSERT.
+        // From here on each box shows whether the account holds that global privilege by name, so
+        // CREATE USER does not check CREATE.
         GrantAllGlobal = false;
-        SelectPrivilege = tokens.Any(g => g.Privilege!.Contains("SELECT", StringComparison.OrdinalIgnoreCase));
-        InsertPrivilege = tokens.Any(g => g.Privilege!.Contains("INSERT", StringComparison.OrdinalIgnoreCase));
-        UpdatePrivilege = tokens.Any(g => g.Privilege!.Contains("UPDATE", StringComparison.OrdinalIgnoreCase));
-        DeletePrivilege = tokens.Any(g => g.Privilege!.Contains("DELETE", StringComparison.OrdinalIgnoreCase));
-        CreatePrivilege = tokens.Any(g => g.Privilege!.Contains("CREATE", StringComparison.OrdinalIgnoreCase));
-        DropPrivilege = tokens.Any(g => g.Privilege!.Contains("DROP", StringComparison.OrdinalIgnoreCase));
+        SelectPrivilege = Has("SELECT");
+        InsertPrivilege = Has("INSERT");
+        UpdatePrivilege = Has("UPDATE");
+        DeletePrivilege = Has("DELETE");
+        CreatePrivilege = Has("CREATE");
+        DropPrivilege = Has("DROP");
     }
 
     private static string ExplainPrivilegeError(string mysqlMessage)
@@ -259,6 +266,8 @@ public sealed partial class UserEditorViewModel : ObservableObject
         return "Bağlı MySQL hesabının GRANT yetkisi yetersiz. Tam yetkili bir admin hesabıyla bağlanın " +
                "veya sunucu yöneticisinden yetki isteyin.";
     }
+
+    private static string GrantsText(List<GrantInfo> grants) => string.Join(";", grants.Select(g => g.Privilege));
 
     private List<GrantInfo> BuildGlobalGrants()
     {
