@@ -110,11 +110,12 @@ public partial class App : System.Windows.Application
     /// The host is stopped before the log is flushed, so messages written during shutdown are still
     /// recorded.
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (_host is not null)
         {
-            await _host.StopAsync().ConfigureAwait(true);
+            // Waited for here: the process ends when OnExit returns.
+            _host.StopAsync().GetAwaiter().GetResult();
             _host.Dispose();
         }
 

@@ -131,7 +131,7 @@ public partial class MainWindow : Window
         }
     }
 
-    protected override void OnPreviewKeyDown(KeyEventArgs e)
+    protected override async void OnPreviewKeyDown(KeyEventArgs e)
     {
         // F11 toggles the full-screen workspace presentation.
         if (e.Key == Key.F11)
@@ -144,10 +144,10 @@ public partial class MainWindow : Window
         // Standard tree Enter behavior: Enter activates the selected tree node.
         if (e.Key == Key.Enter && ObjectTree.IsKeyboardFocusWithin && ViewModel?.Tree.SelectedNode is { } node)
         {
-            // The task is not awaited, so exceptions it raises surface only as unobserved task
-            // exceptions.
-            ViewModel?.Tree.ActivateNodeAsync(node);
+            // Handled before the await, which lets a failure reach the application's handler as
+            // the double-click's does.
             e.Handled = true;
+            await ViewModel!.Tree.ActivateNodeAsync(node).ConfigureAwait(true);
             return;
         }
 

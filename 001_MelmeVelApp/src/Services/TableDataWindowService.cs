@@ -17,9 +17,9 @@ public sealed class TableDataWindowService
 {
     private readonly IServiceProvider _serviceProvider;
     /// <summary>
-    /// Case-insensitive, so schema or table names that differ only in case share one window.
+    /// Case-sensitive, as a server may hold tables whose names differ only in case.
     /// </summary>
-    private readonly Dictionary<string, TableDataWindow> _openWindows = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, TableDataWindow> _openWindows = new(StringComparer.Ordinal);
 
     public TableDataWindowService(IServiceProvider serviceProvider)
     {

@@ -20,6 +20,7 @@ public sealed partial class DataEditorViewModel : DocumentViewModelBase
     private readonly IDialogService _dialogService;
     private List<string> _keyColumns = new();
     private DataTable? _trackedTable;
+    private int _loadedPageNumber = 1;
 
     [ObservableProperty] private Guid _connectionId;
     [ObservableProperty] private string _schema = string.Empty;
@@ -42,6 +43,7 @@ public sealed partial class DataEditorViewModel : DocumentViewModelBase
     [NotifyPropertyChangedFor(nameof(IsEditable))]
     [NotifyPropertyChangedFor(nameof(CanApplyChanges))]
     [NotifyCanExecuteChangedFor(nameof(SaveChangesCommand))]
+    [NotifyCanExecuteChangedFor(nameof(AddRowCommand))]
     private bool _hasNoKey;
 
     [ObservableProperty] private string? _statusMessage;
@@ -131,8 +133,9 @@ public sealed partial class DataEditorViewModel : DocumentViewModelBase
         }
         catch (Exception ex)
         {
-            // If metadata fails, _keyColumns stays empty but HasNoKey stays false, and rows are
-            // still loaded below.
+            // If metadata fails, the key is unknown, so editing is closed as for a table with no
+            // key; rows are still loaded below.
+            HasNoKey = true;
             StatusMessage = "Tablo bilgisi yüklenemedi: " + ex.Message;
         }
 
@@ -151,6 +154,9 @@ public sealed partial class DataEditorViewModel : DocumentViewModelBase
                 "Kaydedilmemiş değişiklikler var. Yenilemek hepsini iptal eder. Devam edilsin mi?").ConfigureAwait(true);
             if (!confirmed)
             {
+                // A page or filter command may already have moved PageNumber; it goes back to the
+                // page the rows on show came from.
+                PageNumber = _loadedPageNumber;
                 return;
             }
         }
@@ -339,10 +345,12 @@ public sealed partial class DataEditorViewModel : DocumentViewModelBase
                         break;
                     }
                 }
+
+                // A row is accepted as soon as its statement has gone through, so a failure
+                // part-way leaves only the rows not yet sent marked as pending.
+                row.AcceptChanges();
             }
 
-            // AcceptChanges runs only after every statement has been sent, so a failure part-way
-            // leaves the grid's rows still marked as pending.
             Table.AcceptChanges();
             UpdatePendingState();
             await LoadRowsAsync().ConfigureAwait(true);
@@ -417,6 +425,7 @@ public sealed partial class DataEditorViewModel : DocumentViewModelBase
             Table = table;
             View = table.DefaultView;
             WireChangeTracking(table);
+            _loadedPageNumber = PageNumber;
 
             // Table and View have private setters with no change notification, so the binding is
             // told explicitly. PageSummary is computed and has no generated notification either.
@@ -457,9 +466,9 @@ public sealed partial class DataEditorViewModel : DocumentViewModelBase
         var result = new Dictionary<string, object?>();
         foreach (DataColumn col in row.Table.Columns)
         {
-            // Key columns are never part of the SET list. They only identify the row through
-            // ToKeyDictionary.
-            if (_keyColumns.Contains(col.ColumnName)) continue;
+            // A key column is part of the SET list only when its value was edited. Its loaded value
+            // identifies the row through ToKeyDictionary.
+            if (_keyColumns.Contains(col.ColumnName) && Equals(row[col, DataRowVersion.Original], row[col, DataRowVersion.Current])) continue;
             object? value = row[col, DataRowVersion.Current];
             result[col.ColumnName] = value is DBNull ? null : value;
         }

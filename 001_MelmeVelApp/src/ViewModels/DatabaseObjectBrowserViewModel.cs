@@ -14,6 +14,7 @@ public sealed partial class DatabaseObjectBrowserViewModel : DocumentViewModelBa
     private readonly IMetadataService _metadataService;
     private readonly IConnectionService _connectionService;
     private readonly ISessionService _sessionService;
+    private int _loadVersion;
 
     public DatabaseObjectBrowserViewModel(
         IMetadataService metadataService,
@@ -27,7 +28,9 @@ public sealed partial class DatabaseObjectBrowserViewModel : DocumentViewModelBa
 
     [ObservableProperty] private bool _isBusy;
     [ObservableProperty] private Guid _connectionId;
-    [ObservableProperty] private string _schema = string.Empty;
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(NewObjectCommand))]
+    private string _schema = string.Empty;
     [ObservableProperty] private string _headerText = string.Empty;
     [ObservableProperty] private string? _statusMessage;
     [ObservableProperty] private DatabaseObjectCategory _selectedCategory = DatabaseObjectCategory.Tables;
@@ -174,6 +177,13 @@ public sealed partial class DatabaseObjectBrowserViewModel : DocumentViewModelBa
         IsBusy = true;
         Items.Clear();
         SelectedItem = null;
+        // A load that a newer one (a quick second category click) has overtaken adds nothing and
+        // leaves the status and busy flag to the newer load.
+        int version = ++_loadVersion;
+        void Add(DatabaseObjectItem item)
+        {
+            if (version == _loadVersion) Items.Add(item);
+        }
 
         try
         {
@@ -187,7 +197,7 @@ public sealed partial class DatabaseObjectBrowserViewModel : DocumentViewModelBa
                     foreach (var t in (await _metadataService.GetTablesAsync(ConnectionId, Schema).ConfigureAwait(true))
                         .OrderBy(t => t.Name))
                     {
-                        Items.Add(new DatabaseObjectItem
+                        Add(new DatabaseObjectItem
                         {
                             Name = t.Name,
                             Rows = t.EstimatedRowCount?.ToString("N0"),
@@ -202,7 +212,7 @@ public sealed partial class DatabaseObjectBrowserViewModel : DocumentViewModelBa
                     foreach (var v in (await _metadataService.GetViewsAsync(ConnectionId, Schema).ConfigureAwait(true))
                         .OrderBy(v => v.Name))
                     {
-                        Items.Add(new DatabaseObjectItem
+                        Add(new DatabaseObjectItem
                         {
                             Name = v.Name,
                             Comment = v.IsUpdatable ? "Güncellenebilir" : null,
@@ -223,7 +233,7 @@ public sealed partial class DatabaseObjectBrowserViewModel : DocumentViewModelBa
                         .Where(r => r.RoutineType == routineType)
                         .OrderBy(r => r.Name))
                     {
-                        Items.Add(new DatabaseObjectItem
+                        Add(new DatabaseObjectItem
                         {
                             Name = r.Name,
                             Engine = r.ReturnType,
@@ -237,7 +247,7 @@ public sealed partial class DatabaseObjectBrowserViewModel : DocumentViewModelBa
                     foreach (var t in (await _metadataService.GetTriggersAsync(ConnectionId, Schema).ConfigureAwait(true))
                         .OrderBy(t => t.Name))
                     {
-                        Items.Add(new DatabaseObjectItem
+                        Add(new DatabaseObjectItem
                         {
                             Name = t.Name,
                             Comment = $"{t.Timing} {t.Event} → {t.TableName}",
@@ -250,7 +260,7 @@ public sealed partial class DatabaseObjectBrowserViewModel : DocumentViewModelBa
                     foreach (var e in (await _metadataService.GetEventsAsync(ConnectionId, Schema).ConfigureAwait(true))
                         .OrderBy(e => e.Name))
                     {
-                        Items.Add(new DatabaseObjectItem
+                        Add(new DatabaseObjectItem
                         {
                             Name = e.Name,
                             Comment = e.Status,
@@ -260,16 +270,16 @@ public sealed partial class DatabaseObjectBrowserViewModel : DocumentViewModelBa
                     break;
             }
 
-            StatusMessage = $"{Items.Count} nesne";
+            if (version == _loadVersion) StatusMessage = $"{Items.Count} nesne";
         }
         catch (Exception ex)
         {
             // On failure the list stays empty, because it was cleared before the fetch.
-            StatusMessage = $"Yüklenemedi: {ex.Message}";
+            if (version == _loadVersion) StatusMessage = $"Yüklenemedi: {ex.Message}";
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion) IsBusy = false;
         }
     }
 

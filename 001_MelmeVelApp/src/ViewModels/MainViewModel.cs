@@ -954,6 +954,7 @@ public sealed partial class MainViewModel : ObservableObject
             // chose from the tree. The title becomes the object name plus ".sql", for example
             // "Customers.sql".
             editor.ConnectionId = connectionId;
+            editor.ConnectionName = Tree.RootNodes.FirstOrDefault(n => n.ConnectionId == connectionId)?.Name ?? string.Empty;
             editor.Schema = schema;
             editor.SqlText = sql;
             editor.Title = objectName + ".sql";

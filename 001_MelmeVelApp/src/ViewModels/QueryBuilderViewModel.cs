@@ -87,9 +87,10 @@ public sealed partial class QueryBuilderViewModel : ObservableObject
     [RelayCommand]
     private void GenerateSql()
     {
-        // Columns are collected from every table, selected or not, so a ticked column on an
-        // unticked table still appears in the SELECT list.
+        // Columns are collected from the selected tables only, so a ticked column on an unticked
+        // table, which is not in the query, stays out of the SELECT list.
         List<string> selectedColumns = Tables
+            .Where(t => t.IsSelected)
             .SelectMany(t => t.Columns.Where(c => c.IsSelected).Select(c => $"{t.Name}.{c.Name}"))
             .ToList();
 

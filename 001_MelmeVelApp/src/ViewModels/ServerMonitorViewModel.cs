@@ -174,7 +174,8 @@ public sealed partial class ServerMonitorViewModel : ObservableObject, IDisposab
             _lastQueriesCounter = queries;
             _lastSampleAtUtc = now;
         }
-        else if (status.TryGetValue("Threads_connected", out var connectedText) && double.TryParse(connectedText, out var connected))
+
+        if (status.TryGetValue("Threads_connected", out var connectedText) && double.TryParse(connectedText, out var connected))
         {
             CurrentConnections = connected;
         }

@@ -96,6 +96,10 @@ public sealed partial class EventEditorViewModel : ObservableObject
                 ExecuteAt = IsRecurring ? null : ExecuteAt,
                 Status = Status
             });
+            // A renamed event is saved under its new name, and the one it was loaded as then goes;
+            // a change of case alone is no rename here.
+            if (!IsNew && OriginalName is not null && !string.Equals(OriginalName, Name, StringComparison.OrdinalIgnoreCase))
+                await _objectManagementService.DropEventAsync(ConnectionId, Schema, OriginalName);
 
             // The editor closes only after the service call returns; on an exception it stays open
             // and shows the message.

@@ -141,6 +141,14 @@ public sealed partial class RoutineEditorViewModel : ObservableObject
             // after the service call completes without throwing.
             await _objectManagementService.CreateOrAlterRoutineAsync(ConnectionId, Schema, info)
                 .ConfigureAwait(true);
+            // A renamed routine is saved under its new name, and the one it was loaded as then goes;
+            // a change of case alone is no rename here.
+            if (!IsNew && OriginalName is not null && !string.Equals(OriginalName, Name, StringComparison.OrdinalIgnoreCase))
+            {
+                await _objectManagementService.DropRoutineAsync(ConnectionId, Schema, OriginalName, RoutineType)
+                    .ConfigureAwait(true);
+            }
+
             RequestClose?.Invoke(this, EventArgs.Empty);
         }
         catch (Exception ex)

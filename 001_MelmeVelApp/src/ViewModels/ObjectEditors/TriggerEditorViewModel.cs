@@ -84,6 +84,13 @@ public sealed partial class TriggerEditorViewModel : ObservableObject
             // ConfigureAwait(true) resumes on the UI thread, which RequestClose handlers and the
             // bound StatusMessage depend on.
             await _objectManagementService.CreateOrAlterTriggerAsync(ConnectionId, Schema, model).ConfigureAwait(true);
+            // A renamed trigger is saved under its new name, and the one it was loaded as then goes;
+            // a change of case alone is no rename here.
+            if (!IsNew && OriginalName is not null && !string.Equals(OriginalName, Name, StringComparison.OrdinalIgnoreCase))
+            {
+                await _objectManagementService.DropTriggerAsync(ConnectionId, Schema, OriginalName).ConfigureAwait(true);
+            }
+
             // Raised only after a successful save, so a failure leaves the dialog open with its
             // message.
             RequestClose?.Invoke(this, EventArgs.Empty);

@@ -79,6 +79,13 @@ public sealed partial class ViewEditorViewModel : ObservableObject
             // ConfigureAwait(true) keeps the close event and StatusMessage updates on the UI
             // thread.
             await _objectManagementService.CreateOrAlterViewAsync(ConnectionId, Schema, model).ConfigureAwait(true);
+            // A renamed view is saved under its new name, and the one it was loaded as then goes;
+            // a change of case alone is no rename here.
+            if (!IsNew && OriginalName is not null && !string.Equals(OriginalName, Name, StringComparison.OrdinalIgnoreCase))
+            {
+                await _objectManagementService.DropViewAsync(ConnectionId, Schema, OriginalName).ConfigureAwait(true);
+            }
+
             RequestClose?.Invoke(this, EventArgs.Empty);
         }
         catch (Exception ex)

@@ -195,6 +195,9 @@ public sealed partial class ObjectTreeViewModel : ObservableObject
             "Delete connection",
             $"Delete the saved connection '{node.ConnectionProfile.Name}'? This cannot be undone.").ConfigureAwait(true);
         if (!confirmed) return;
+        // An open connection is closed first, as Disconnect does, so the session and the workspace
+        // let go of it.
+        if (node.IsConnected) await DisconnectAsync(node).ConfigureAwait(true);
         await _connectionService.DeleteConnectionAsync(connectionId).ConfigureAwait(true);
         // Only the removed node is dropped instead of reloading every connection, so other nodes
         // keep their expanded and connected state.
