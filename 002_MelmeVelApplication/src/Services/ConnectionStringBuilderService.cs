@@ -68,7 +68,9 @@ public sealed class ConnectionStringBuilderService
 
         AppendPair(builder, "UseCompression", profile.UseCompression.ToString());
         AppendPair(builder, "AllowUserVariables", "true");
-        AppendPair(builder, "AllowPublicKeyRetrieval", "true");
+        // The server's RSA key is not fetched over an unencrypted link, where anyone in between
+        // could hand over their own and read the password.
+        AppendPair(builder, "AllowPublicKeyRetrieval", "false");
         // Values are read as the server stores them: TINYINT(1) as a number, CHAR(36) as text.
         AppendPair(builder, "TreatTinyAsBoolean", "false");
         AppendPair(builder, "GuidFormat", "None");

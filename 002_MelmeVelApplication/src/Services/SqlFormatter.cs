@@ -3,8 +3,10 @@
  * uppercases tokens found in SqlKeywords.Reserved, then inserts line breaks before clause keywords
  * and indents every line after the first. Each pass takes and returns a string, and the order
  * matters: the keyword pass splits on single spaces and relies on the whitespace pass having
- * produced them. No tokenizer or parser is involved, so all matching is textual.
+ * produced them. Quoted text and comments are set aside before the passes and put back after
+ * them; apart from that no tokenizer or parser is involved, so all matching is textual.
  */
+using System.Text.RegularExpressions;
 using MelmeVel.Core.Constants;
 
 namespace MelmeVel.Application.Services;
@@ -37,13 +39,27 @@ public sealed class SqlFormatter
             return string.Empty;
         }
 
-        var normalized = NormalizeWhitespace(sqlText);
+        // Quoted text and comments stand in the text as numbered marks while the passes run, so none
+        // of them changes their content. A line comment's mark ends its line, so the code after it
+        // stays out of the comment.
+        var kept = new List<string>();
+        var masked = Regex.Replace(sqlText, @"'(?:\\.|''|[^'\\])*'|""(?:\\.|""""|[^""\\])*""|`(?:``|[^`])*`|/\*.*?\*/|(?:--(?=\s)|#)[^\n]*",
+            m =>
+            {
+                kept.Add(m.Value);
+                var mark = m.Value[0] is '-' or '#' ? '\u0002' : '\u0001';
+                return $"{mark}{kept.Count - 1}{mark}";
+            },
+            RegexOptions.Singleline);
+
+        var normalized = NormalizeWhitespace(masked);
         if (uppercaseKeywords)
         {
             normalized = UppercaseKeywords(normalized);
         }
 
-        return BreakMajorClauses(normalized, indentSize);
+        var formatted = BreakMajorClauses(normalized.Replace("\u0002 ", "\u0002\n"), indentSize);
+        return Regex.Replace(formatted, "[\u0001\u0002]([0-9]+)[\u0001\u0002]", m => kept[int.Parse(m.Groups[1].Value)]);
     }
 
     private static string NormalizeWhitespace(string sqlText)
@@ -102,12 +118,12 @@ public sealed class SqlFormatter
         var indent = new string(' ', indentSize);
         var result = sqlText;
 
-        // A newline is inserted before every whole-word occurrence of each keyword. For example,
-        // 'SELECT a FROM t WHERE b = 1' becomes a leading break, then 'SELECT a ', 'FROM t ' and
-        // 'WHERE b = 1' on separate lines.
+        // A newline is inserted before every whole-word occurrence of each keyword, which keeps the
+        // casing it has in the text. For example, 'SELECT a FROM t WHERE b = 1' becomes 'SELECT a ',
+        // 'FROM t ' and 'WHERE b = 1' on separate lines.
         foreach (var keyword in MajorClauseKeywords.OrderByDescending(k => k.Length))
         {
-            result = ReplaceWholeWord(result, keyword, "\n" + keyword);
+            result = ReplaceWholeWord(result, keyword, "\n");
         }
 
         // RemoveEmptyEntries drops empty segments, such as the one before the leading newline, and
@@ -136,10 +152,10 @@ public sealed class SqlFormatter
         return builder.ToString();
     }
 
-    private static string ReplaceWholeWord(string text, string word, string replacement)
+    private static string ReplaceWholeWord(string text, string word, string prefix)
     {
-        // Case-insensitive, whole-word (no adjacent letter/digit on either side) replacement of every occurrence of
-        // the word with the replacement text.
+        // Case-insensitive, whole-word (no adjacent letter, digit or underscore on either side) insertion of the
+        // prefix before every occurrence of the word.
         var comparison = StringComparison.OrdinalIgnoreCase;
         var builder = new System.Text.StringBuilder();
         var searchFrom = 0;
@@ -154,14 +170,19 @@ public sealed class SqlFormatter
                 break;
             }
 
-            // A boundary is the edge of the text or any character that is not a letter or digit;
-            // in 'selection', SELECT is followed by 'i' and is not replaced.
-            var beforeOk = index == 0 || !char.IsLetterOrDigit(text[index - 1]);
-            var afterOk = index + word.Length >= text.Length || !char.IsLetterOrDigit(text[index + word.Length]);
+            // A boundary is the edge of the text or any character that is not a letter, digit or
+            // underscore; in 'selection' and 'created_from' the keyword is part of a name and is
+            // not replaced.
+            var beforeOk = index == 0 || !(char.IsLetterOrDigit(text[index - 1]) || text[index - 1] == '_');
+            var afterOk = index + word.Length >= text.Length || !(char.IsLetterOrDigit(text[index + word.Length]) || text[index + word.Length] == '_');
+            // A word that ends the clause keyword its line begins with (JOIN in LEFT JOIN, FROM in
+            // DELETE FROM) was set on that line by the longer keyword's pass.
+            var lineStart = text.LastIndexOf('\n', index) + 1;
+            var placed = MajorClauseKeywords.Contains(text[lineStart..(index + word.Length)], StringComparer.OrdinalIgnoreCase);
 
-            if (beforeOk && afterOk)
+            if (beforeOk && afterOk && !placed)
             {
-                builder.Append(text.AsSpan(searchFrom, index - searchFrom)).Append(replacement);
+                builder.Append(text.AsSpan(searchFrom, index - searchFrom)).Append(prefix).Append(text.AsSpan(index, word.Length));
                 // Resuming after the matched word keeps the inserted copy of the word from being
                 // matched again, so the loop cannot repeat on it.
                 searchFrom = index + word.Length;

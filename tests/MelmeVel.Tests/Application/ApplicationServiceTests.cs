@@ -22,6 +22,7 @@ public class ConnectionStringBuilderServiceTests
         var text = _builder.Build(profile, "secret");
 
         Assert.StartsWith("Server=db.local;Port=3307;User ID=app;Password=secret;Database=shop;", text);
+        Assert.Contains("AllowPublicKeyRetrieval=false", text);
     }
 
     [Fact]
@@ -122,7 +123,17 @@ public class SqlFormatterTests
     public void Format_keeps_case_when_asked_and_returns_empty_for_blank()
     {
         Assert.Equal("select x", new SqlFormatter().Format("select   x", uppercaseKeywords: false));
+        Assert.Equal("select a\n  from t", new SqlFormatter().Format("select a from t", 2, uppercaseKeywords: false));
         Assert.Equal(string.Empty, new SqlFormatter().Format("  "));
+    }
+
+    [Fact]
+    public void Format_keeps_compound_clauses_names_comments_and_literals_whole()
+    {
+        Assert.Equal("SELECT created_from\n  FROM a\n  LEFT JOIN b ON a.id = b.id",
+            new SqlFormatter().Format("select created_from from a left join b on a.id = b.id", 2));
+        Assert.Equal("SELECT a -- pick\n  FROM t\n  WHERE b = 'x  from   y'",
+            new SqlFormatter().Format("select a -- pick\nfrom t where b = 'x  from   y'", 2));
     }
 }
 
