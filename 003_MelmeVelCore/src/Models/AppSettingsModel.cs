@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MelmeVel.Core.Constants;
 using MelmeVel.Core.Enums;
 
 namespace MelmeVel.Core.Models
@@ -47,7 +48,7 @@ namespace MelmeVel.Core.Models
         
         /// Gets or sets default data grids row resultset limit (e.g. 1000, 2000).
         
-        public int DefaultRowLimit { get; set; } = 1000;
+        public int DefaultRowLimit { get; set; } = AppConstants.DefaultQueryLimit;
 
         
         /// Gets or sets a value indicating whether global destructive commands require confirmation.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MelmeVel.Core.Constants;
 using MelmeVel.Core.Enums;
 
 namespace MelmeVel.Core.Models
@@ -33,7 +34,7 @@ namespace MelmeVel.Core.Models
         /// <summary>
         /// Gets or sets the target server port.
         /// </summary>
-        public int Port { get; set; } = 3306;
+        public int Port { get; set; } = AppConstants.DefaultPort;
 
         /// <summary>
         /// Gets or sets the database user name.
@@ -63,7 +64,7 @@ namespace MelmeVel.Core.Models
         /// <summary>
         /// Gets or sets the character encoding set (e.g. utf8mb4).
         /// </summary>
-        public string Charset { get; set; } = "utf8mb4";
+        public string Charset { get; set; } = AppConstants.DefaultCharset;
 
         /// <summary>
         /// Gets or sets the connection collation.
@@ -73,12 +74,12 @@ namespace MelmeVel.Core.Models
         /// <summary>
         /// Gets or sets the connection establish timeout in seconds.
         /// </summary>
-        public int ConnectTimeoutSeconds { get; set; } = 15;
+        public int ConnectTimeoutSeconds { get; set; } = AppConstants.DefaultConnectTimeoutSeconds;
 
         /// <summary>
         /// Gets or sets the query command execution timeout in seconds.
         /// </summary>
-        public int CommandTimeoutSeconds { get; set; } = 30;
+        public int CommandTimeoutSeconds { get; set; } = AppConstants.DefaultCommandTimeoutSeconds;
 
         /// <summary>
         /// Gets or sets a value indicating whether keep-alive pings are enabled.
@@ -123,12 +124,12 @@ namespace MelmeVel.Core.Models
         /// <summary>
         /// Gets or sets the minimum allowed reserved connection pool size.
         /// </summary>
-        public int MinPoolSize { get; set; } = 0;
+        public int MinPoolSize { get; set; } = AppConstants.DefaultMinPoolSize;
 
         /// <summary>
         /// Gets or sets the maximum allowed active connection pool size.
         /// </summary>
-        public int MaxPoolSize { get; set; } = 100;
+        public int MaxPoolSize { get; set; } = AppConstants.DefaultMaxPoolSize;
 
         /// <summary>
         /// Gets or sets optional SSH tunneling parameters.
