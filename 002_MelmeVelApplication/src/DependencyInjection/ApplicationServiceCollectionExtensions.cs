@@ -20,7 +20,7 @@ public static class ApplicationServiceCollectionExtensions
         {
             // Binds the "MelmeVel" section; a missing section leaves AppOptions at its property
             // defaults.
-            services.Configure<AppOptions>(configuration.GetSection("MelmeVel"));
+            services.Configure<AppOptions>(configuration.GetSection(AppOptions.SectionName));
         }
         else
         {

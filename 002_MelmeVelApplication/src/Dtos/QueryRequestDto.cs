@@ -1,3 +1,5 @@
+using MelmeVel.Core.Constants;
+
 namespace MelmeVel.Application.Dtos;
 
 /// <summary>
@@ -13,7 +15,7 @@ public sealed class QueryRequestDto
 
     public int TimeoutSeconds { get; set; }
 
-    public int MaxRows { get; set; } = 1000;
+    public int MaxRows { get; set; } = AppConstants.DefaultQueryLimit;
 
     public bool StopOnFirstError { get; set; } = true;
 

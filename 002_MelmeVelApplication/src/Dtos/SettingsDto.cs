@@ -1,3 +1,4 @@
+using MelmeVel.Core.Constants;
 using MelmeVel.Core.Enums;
 
 namespace MelmeVel.Application.Dtos;
@@ -17,7 +18,7 @@ public sealed class SettingsDto
 
     public bool EnableAutoComplete { get; set; } = true;
 
-    public int DefaultRowLimit { get; set; } = 1000;
+    public int DefaultRowLimit { get; set; } = AppConstants.DefaultQueryLimit;
 
     /// <summary>
     /// Defaults to true, so destructive statements ask for confirmation unless the user turns it

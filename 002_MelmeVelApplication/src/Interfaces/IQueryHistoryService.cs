@@ -3,11 +3,13 @@
  * ListRecentAsync reads back up to maxResults of them, and ClearAsync removes them; the last two
  * take a nullable connection id.
  */
+using MelmeVel.Core.Constants;
+
 namespace MelmeVel.Application.Interfaces;
 
 /// <summary>
-/// Persists a per-connection history of executed SQL statements (every statement, including failures), per the
-/// spec's Query History requirement. Backs the SQL Editor's history pane and its autocomplete intellisense source.
+/// Persists a per-connection history of executed SQL statements (every statement, including failures). Backs
+/// the SQL Editor's history pane and its autocomplete intellisense source.
 /// </summary>
 public interface IQueryHistoryService
 {
@@ -16,7 +18,7 @@ public interface IQueryHistoryService
     /// <summary>
     /// The default of 5,000 matches the default of AppOptions.MaxQueryHistoryEntries.
     /// </summary>
-    Task<IReadOnlyList<QueryHistoryEntry>> ListRecentAsync(Guid? connectionId, int maxResults = 5_000, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<QueryHistoryEntry>> ListRecentAsync(Guid? connectionId, int maxResults = AppConstants.MaxQueryHistoryEntries, CancellationToken cancellationToken = default);
 
     Task ClearAsync(Guid? connectionId, CancellationToken cancellationToken = default);
 }

@@ -5,8 +5,8 @@
 namespace MelmeVel.Application.Interfaces;
 
 /// <summary>
-/// Persists user-owned saved queries (one-click reusable SELECTs scoped to a connection), per the spec's Query
-/// Manager requirement. Unlike query history, saved queries survive indefinitely until explicitly deleted.
+/// Persists user-owned saved queries (one-click reusable SELECTs scoped to a connection). Unlike
+/// query history, saved queries survive indefinitely until explicitly deleted.
 /// </summary>
 public interface IQueryManagerService
 {

@@ -7,7 +7,7 @@ namespace MelmeVel.Application.Interfaces;
 
 /// <summary>
 /// Cross-object search across schemas, tables, columns, views, triggers, procedures, functions, and optionally table
-/// data values, per spec module 21. Long-running calls are meant to be driven through a
+/// data values. Long-running calls are meant to be driven through a
 /// <see cref="ProgressOperationRunner{TResult}"/> so the UI can display progress and cancellation.
 /// </summary>
 public partial interface ISearchService

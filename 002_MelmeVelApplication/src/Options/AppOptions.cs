@@ -3,6 +3,8 @@
  * configuration supplies no value for a key, and the properties are settable so configuration
  * binding can overwrite them.
  */
+using MelmeVel.Core.Constants;
+
 namespace MelmeVel.Application.Options;
 
 /// <summary>
@@ -20,19 +22,19 @@ public sealed class AppOptions
     public const string SectionName = "MelmeVel";
 
     /// <summary>Default row limit applied to ad-hoc SELECT execution when the user has not chosen one.</summary>
-    public int DefaultQueryLimit { get; set; } = 1000;
+    public int DefaultQueryLimit { get; set; } = AppConstants.DefaultQueryLimit;
 
     /// <summary>Default connect timeout, in seconds, copied into newly created connection profiles.</summary>
-    public int DefaultConnectTimeoutSeconds { get; set; } = 15;
+    public int DefaultConnectTimeoutSeconds { get; set; } = AppConstants.DefaultConnectTimeoutSeconds;
 
     /// <summary>Default command timeout, in seconds, copied into newly created connection profiles.</summary>
-    public int DefaultCommandTimeoutSeconds { get; set; } = 30;
+    public int DefaultCommandTimeoutSeconds { get; set; } = AppConstants.DefaultCommandTimeoutSeconds;
 
     /// <summary>Maximum number of entries retained by <see cref="Interfaces.IQueryHistoryService"/> before oldest entries are purged.</summary>
-    public int MaxQueryHistoryEntries { get; set; } = 5_000;
+    public int MaxQueryHistoryEntries { get; set; } = AppConstants.MaxQueryHistoryEntries;
 
     /// <summary>Maximum number of connections shown in the recent connections list on the landing page.</summary>
-    public int MaxRecentConnections { get; set; } = 20;
+    public int MaxRecentConnections { get; set; } = AppConstants.MaxRecentConnections;
 
     /// <summary>HTTPS endpoint serving the known-good component manifest and release notes for update checks.</summary>
     public string UpdateFeedUrl { get; set; } = "https://updates.example/dbstudio/feed.json";

@@ -156,14 +156,13 @@ public sealed class SqlFormatter
     {
         // Case-insensitive, whole-word (no adjacent letter, digit or underscore on either side) insertion of the
         // prefix before every occurrence of the word.
-        var comparison = StringComparison.OrdinalIgnoreCase;
         var builder = new System.Text.StringBuilder();
         var searchFrom = 0;
 
         while (true)
         {
             // OrdinalIgnoreCase lets 'from' match FROM.
-            var index = text.IndexOf(word, searchFrom, comparison);
+            var index = text.IndexOf(word, searchFrom, StringComparison.OrdinalIgnoreCase);
             if (index < 0)
             {
                 builder.Append(text.AsSpan(searchFrom));
