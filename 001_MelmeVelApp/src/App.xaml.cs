@@ -1,6 +1,7 @@
 using System.Windows;
 using MelmeVel.Application.DependencyInjection;
 using MelmeVel.Application.Interfaces;
+using MelmeVel.Core.Constants;
 using MelmeVel.Core.Enums;
 using MelmeVel.Core.Interfaces;
 using MelmeVel.App.DependencyInjection;
@@ -66,7 +67,7 @@ public partial class App : System.Windows.Application
         {
             System.Windows.MessageBox.Show(
                 "GalletiaDB Studio is already running.",
-                "GalletiaDB Studio",
+                AppConstants.AppName,
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
             Shutdown();

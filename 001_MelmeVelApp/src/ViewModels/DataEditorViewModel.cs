@@ -413,8 +413,7 @@ public sealed partial class DataEditorViewModel : DocumentViewModelBase
         {
             // The count and the page query use the same normalized filter, so TotalPages matches
             // the rows being paged.
-            long count = await _dataEditService.GetRowCountAsync(ConnectionId, Schema, TableName, NormalizeFilter(WhereClause)).ConfigureAwait(true);
-            TotalRowCount = count;
+            TotalRowCount = await _dataEditService.GetRowCountAsync(ConnectionId, Schema, TableName, NormalizeFilter(WhereClause)).ConfigureAwait(true);
 
             var result = await _dataEditService.GetRowsAsync(
                 ConnectionId, Schema, TableName,

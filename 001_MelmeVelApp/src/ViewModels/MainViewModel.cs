@@ -16,6 +16,7 @@ using MelmeVel.App.ViewModels.Tree;
 using MelmeVel.App.Services;
 using MelmeVel.Application.Dtos;
 using MelmeVel.Application.Interfaces;
+using MelmeVel.Core.Constants;
 using MelmeVel.Core.Enums;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -620,8 +621,7 @@ public sealed partial class MainViewModel : ObservableObject
         };
         // Generated SQL opens in a new editor tab only when the dialog returns true and the SQL is
         // not blank.
-        var ok = window.ShowDialog() == true;
-        if (ok && !string.IsNullOrWhiteSpace(vm.GeneratedSql))
+        if (window.ShowDialog() == true && !string.IsNullOrWhiteSpace(vm.GeneratedSql))
         {
             var editor = CreateSqlEditor();
             editor.SqlText = vm.GeneratedSql;
@@ -641,8 +641,7 @@ public sealed partial class MainViewModel : ObservableObject
             Owner = System.Windows.Application.Current.MainWindow
         };
         // When the dialog is cancelled or closed, the current theme and language stay as they are.
-        var ok = window.ShowDialog() == true;
-        if (ok)
+        if (window.ShowDialog() == true)
         {
             // Apply theme and language after save
             _themeService.ApplyTheme(vm.Theme);
@@ -903,10 +902,10 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         if (Tree.SelectedNode?.Kind == TreeNodeKind.Database &&
-            Tree.SelectedNode.ConnectionId is { } cid &&
+            Tree.SelectedNode.ConnectionId is { } connectionId &&
             Tree.SelectedNode.Schema is { } schema)
         {
-            OpenOrFocusDatabaseBrowser(cid, schema);
+            OpenOrFocusDatabaseBrowser(connectionId, schema);
         }
     }
 
@@ -957,7 +956,7 @@ public sealed partial class MainViewModel : ObservableObject
             editor.ConnectionName = Tree.RootNodes.FirstOrDefault(n => n.ConnectionId == connectionId)?.Name ?? string.Empty;
             editor.Schema = schema;
             editor.SqlText = sql;
-            editor.Title = objectName + ".sql";
+            editor.Title = objectName + AppConstants.SqlFileExtension;
             AddDocument(editor);
         }
         catch (Exception ex)

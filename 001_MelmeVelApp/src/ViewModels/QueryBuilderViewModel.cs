@@ -3,6 +3,7 @@ using System.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MelmeVel.Application.Interfaces;
+using MelmeVel.Core.Constants;
 using MelmeVel.Core.Enums;
 
 namespace MelmeVel.App.ViewModels;
@@ -24,7 +25,7 @@ public sealed partial class QueryBuilderViewModel : ObservableObject
     private string? _whereClause;
 
     [ObservableProperty]
-    private int? _limitRowCount = 1000;
+    private int? _limitRowCount = AppConstants.DefaultQueryLimit;
 
     [ObservableProperty]
     private string _generatedSql = string.Empty;

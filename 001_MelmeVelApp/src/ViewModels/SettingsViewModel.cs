@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 
 using MelmeVel.Application.Dtos;
 using MelmeVel.Application.Interfaces;
+using MelmeVel.Core.Constants;
 using MelmeVel.Core.Enums;
 
 namespace MelmeVel.App.ViewModels;
@@ -45,7 +46,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private bool _enableAutoComplete = true;
 
     [ObservableProperty]
-    private int _defaultRowLimit = 1000;
+    private int _defaultRowLimit = AppConstants.DefaultQueryLimit;
 
     [ObservableProperty]
     private bool _confirmDestructiveStatements = true;
@@ -87,23 +88,23 @@ public sealed partial class SettingsViewModel : ObservableObject
     {
         // ConfigureAwait(true) resumes on the UI thread, which the property setters below need
         // because they raise change notifications and trigger theme and language side effects.
-        var s = await _settingsService.GetSettingsAsync().ConfigureAwait(true);
+        var settings = await _settingsService.GetSettingsAsync().ConfigureAwait(true);
         // Assigning Theme and Language runs OnThemeChanged and OnLanguageChanged, so loading
         // applies the stored theme and language at once, not just on save. The generated setters
         // skip the call when the value is unchanged.
-        Theme = s.Theme;
-        Language = s.Language;
-        EditorFontFamily = s.EditorFontFamily;
-        EditorFontSize = s.EditorFontSize;
-        EnableAutoComplete = s.EnableAutoComplete;
-        DefaultRowLimit = s.DefaultRowLimit;
-        ConfirmDestructiveStatements = s.ConfirmDestructiveStatements;
-        CheckForUpdatesAutomatically = s.CheckForUpdatesAutomatically;
-        UpdateChannel = s.UpdateChannel;
-        AllowTelemetry = s.AllowTelemetry;
-        RestoreSessionOnStartup = s.RestoreSessionOnStartup;
-        DefaultExportDirectory = s.DefaultExportDirectory;
-        DefaultBackupDirectory = s.DefaultBackupDirectory;
+        Theme = settings.Theme;
+        Language = settings.Language;
+        EditorFontFamily = settings.EditorFontFamily;
+        EditorFontSize = settings.EditorFontSize;
+        EnableAutoComplete = settings.EnableAutoComplete;
+        DefaultRowLimit = settings.DefaultRowLimit;
+        ConfirmDestructiveStatements = settings.ConfirmDestructiveStatements;
+        CheckForUpdatesAutomatically = settings.CheckForUpdatesAutomatically;
+        UpdateChannel = settings.UpdateChannel;
+        AllowTelemetry = settings.AllowTelemetry;
+        RestoreSessionOnStartup = settings.RestoreSessionOnStartup;
+        DefaultExportDirectory = settings.DefaultExportDirectory;
+        DefaultBackupDirectory = settings.DefaultBackupDirectory;
     }
 
     [RelayCommand]
@@ -114,7 +115,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            var s = new SettingsDto
+            var settings = new SettingsDto
             {
                 Theme = Theme,
                 Language = Language,
@@ -130,7 +131,7 @@ public sealed partial class SettingsViewModel : ObservableObject
                 DefaultExportDirectory = DefaultExportDirectory,
                 DefaultBackupDirectory = DefaultBackupDirectory
             };
-            await _settingsService.SaveSettingsAsync(s).ConfigureAwait(true);
+            await _settingsService.SaveSettingsAsync(settings).ConfigureAwait(true);
             StatusMessage = "Settings saved.";
         }
         catch (Exception ex)

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MelmeVel.Application.Interfaces;
+using MelmeVel.Core.Constants;
 using MelmeVel.Core.Models;
 
 namespace MelmeVel.App.ViewModels;
@@ -35,7 +36,7 @@ public sealed partial class TableDesignerViewModel : DocumentViewModelBase
     private string _engine = "InnoDB";
 
     [ObservableProperty]
-    private string _characterSet = "utf8mb4";
+    private string _characterSet = AppConstants.DefaultCharset;
 
     [ObservableProperty]
     private string? _collation;
@@ -170,8 +171,7 @@ public sealed partial class TableDesignerViewModel : DocumentViewModelBase
         try
         {
             var proposed = BuildProposedModel();
-            var sql = await _tableDesignerService.GenerateScriptAsync(_original, proposed).ConfigureAwait(true);
-            SqlPreview = sql;
+            SqlPreview = await _tableDesignerService.GenerateScriptAsync(_original, proposed).ConfigureAwait(true);
             StatusMessage = null;
         }
         catch (Exception ex)

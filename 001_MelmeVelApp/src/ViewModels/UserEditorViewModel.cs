@@ -222,19 +222,19 @@ public sealed partial class UserEditorViewModel : ObservableObject
 
         // Only global grants are shown. USAGE is dropped because it carries no rights, so a user
         // holding only USAGE counts as having no global privileges.
-        var tokens = grants
+        var globalGrants = grants
             .Where(g => g != null && !string.IsNullOrWhiteSpace(g.Privilege) && g.Level == PrivilegeLevel.Global)
             .Where(g => !string.Equals(g.Privilege, "USAGE", StringComparison.OrdinalIgnoreCase))
             .ToList();
 
-        if (tokens.Count == 0)
+        if (globalGrants.Count == 0)
         {
             GrantGlobalPrivileges = false;
             return;
         }
 
         GrantGlobalPrivileges = true;
-        bool Has(string privilege) => tokens.Any(g => string.Equals(g.Privilege, privilege, StringComparison.OrdinalIgnoreCase));
+        bool Has(string privilege) => globalGrants.Any(g => string.Equals(g.Privilege, privilege, StringComparison.OrdinalIgnoreCase));
 
         // A global ALL PRIVILEGES checks the all-privileges box. The individual boxes are then left
         // at whatever values they held before.

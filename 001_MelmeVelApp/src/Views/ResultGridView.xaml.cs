@@ -13,7 +13,7 @@ public partial class ResultGridView : UserControl
         ResultsGrid.AutoGeneratingColumn += DataGridHelper.ShowExactColumnName;
     }
 
-    private void ResultsDataGrid_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+    private void ResultsGrid_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // Mirrors the selection into the view model so the grid can report selected counts.
         if (DataContext is ResultGridViewModel viewModel && sender is DataGrid grid)

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Windows;
+using MelmeVel.Core.Constants;
 
 namespace MelmeVel.App.Views.Dialogs;
 
@@ -8,7 +9,7 @@ public partial class AboutWindow : Window
     public AboutWindow()
     {
         InitializeComponent();
-        var version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0";
+        var version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? AppConstants.Version;
         VersionText.Text = $"Version {version}";
     }
 
